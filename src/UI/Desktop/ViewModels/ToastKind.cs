@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using UI.Desktop.Localization;
+
+namespace UI.Desktop.ViewModels;
+
+/// <summary>
+/// Success is zero, so an unset kind shows as a success toast.
+/// </summary>
+public enum ToastKind
+{
+    Success,
+    Error,
+    Info
+}
