@@ -590,12 +590,12 @@ public sealed class ComputerReporter : IDisposable
             MacVendor = ComputerDetails.MacVendor(client.MacAddress),
         };
 
-        report.Control = client.Control switch
+        report = report with { Control = client.Control switch
         {
             ClientControl.Disconnected => "disconnected",
             ClientControl.Blocked => "blocked",
             _ => null,
-        };
+        } };
 
         return report;
     }

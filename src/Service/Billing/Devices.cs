@@ -1,11 +1,8 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
-using Shared.Contracts.Control;
 using Shared.Contracts.Interop;
 using Shared.Licensing.Api;
-using Shared.Raknet;
-using Shared.Security;
 
 namespace Service.Billing;
 

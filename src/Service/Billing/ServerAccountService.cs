@@ -80,7 +80,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		if (reply.Ok) { return Session(reply.Value, LanguageRegistry.AuthWelcomeMessage); }
 		// A 403 from sign-in is treated as an unverified account, so the caller is sent to the
 		// verification step rather than shown a plain failure.
-		return reply.Code == 403 ? Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message);
+		return reply.Status == System.Net.HttpStatusCode.Forbidden ? Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> RequestPasswordResetAsync(string email, CancellationToken cancellationToken = default)

@@ -453,12 +453,12 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
             IsWlanConnectionProfile: profile.IsWlanConnectionProfile,
             IsWwanConnectionProfile: profile.IsWwanConnectionProfile,
             ConnectivityLevel: profile.GetNetworkConnectivityLevel(),
-            AdapterName: networkInterface?.Name,
-            AdapterDescription: networkInterface?.Description,
-            AdapterType: networkInterface?.NetworkInterfaceType,
-            AdapterStatus: networkInterface?.OperationalStatus,
+            NetworkInterfaceName: networkInterface?.Name,
+            NetworkInterfaceDescription: networkInterface?.Description,
+            NetworkInterfaceType: networkInterface?.NetworkInterfaceType,
+            OperationalStatus: networkInterface?.OperationalStatus,
             HasIpv4Address: HasIpv4Address(networkInterface),
-            TetheringSupported: capability == TetheringCapability.Enabled);
+            TetheringEnabled: capability == TetheringCapability.Enabled);
     }
 
     private static NetworkInterface? FindNetworkInterface(string? adapterId)

@@ -359,7 +359,7 @@ public sealed class HotspotVpnNat : IDisposable
         hotspotInjectionAddress = WinDivertAddress.Injection(hotspotInterfaceIndex);
 
         // Injection-only handle: a false filter, so it never captures anything itself.
-        injector = WinDivert.Open("false", layer: 1, priority: 0, eventMask: 8);
+        injector = WinDivert.Open("false", layer: 1, priority: 0, flags: 8);
 
         outboundHandle = WinDivert.Open(outboundFilter, layer: 1, priority: priority);
         // Outbound is diverted at layer 1 and inbound at layer 0, matching where each direction is

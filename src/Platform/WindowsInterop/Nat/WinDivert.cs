@@ -155,7 +155,7 @@ public static class WinDivert
     String filter,
     Int32 layer,
     Int16 priority,
-    UInt64 flags);
+    UInt64 flags = 0);
 
   [UnmanagedFunctionPointer(CallingConvention.StdCall)]
   internal delegate Int32 RecvDelegate(

@@ -17,7 +17,7 @@ public sealed partial class RuntimeCoordinator
         var validation = _hotspotService.ValidateConfiguration(ssid, password);
         if (!validation.IsValid)
         {
-            throw new InvalidOperationException(validation.Message);
+            throw new InvalidOperationException(validation.Reason);
         }
 
         _hotspotSsid = ssid;
@@ -41,7 +41,7 @@ public sealed partial class RuntimeCoordinator
         var validation = _hotspotService.ValidateConfiguration(ssid, password);
         if (!validation.IsValid)
         {
-            throw new InvalidOperationException(validation.Message);
+            throw new InvalidOperationException(validation.Reason);
         }
 
         EnsureEntitled("Hotspot", "start the hotspot");

@@ -1,4 +1,3 @@
-using Shared.Contracts.Diagnostics;
 using Microsoft.Win32.SafeHandles;
 
 namespace Shared.Contracts.Billing;

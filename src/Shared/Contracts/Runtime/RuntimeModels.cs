@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using Shared.Contracts.Diagnostics;
 using Shared.Licensing.Api;
 
 namespace Shared.Contracts.Runtime;

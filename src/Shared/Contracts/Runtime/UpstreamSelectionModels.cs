@@ -1,4 +1,3 @@
-using Shared.Contracts.Diagnostics;
 
 namespace Shared.Contracts.Runtime;
 

@@ -799,7 +799,7 @@ public sealed partial class OnboardingViewModel : INotifyPropertyChanged
         }
 
         // Passed as true because the check above has already returned for an unticked box.
-        var result = await accounts.SignUpAsync(EmailInput, password, acceptsTerms: true, NameInput);
+        var result = await accounts.SignUpAsync(EmailInput, password, acceptTerms: true, NameInput);
         if (!result.Succeeded)
         {
             ErrorText = result.Message;

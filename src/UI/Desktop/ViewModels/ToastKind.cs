@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using UI.Desktop.Localization;
 
 namespace UI.Desktop.ViewModels;
 
