@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Service.Billing;
 using Shared.Contracts.Interop;
 
 namespace Service.ClientTracking
@@ -84,7 +85,7 @@ namespace Service.ClientTracking
         // Rules come down from the owner side. A block is recorded as the
         // owner's; a disconnect is applied once per device within
         // OwnerDisconnectMemory; an unblock lifts only a block set by hand.
-        public void ApplyOwnerRules(IReadOnlyList<OwnerDeviceRule> rules)
+        public void ApplyOwnerRules(IReadOnlyList<ResolvedDeviceRule> rules)
         {
             // One timestamp for the whole pass, so every disconnect recorded here and the expiry
             // sweep below agree on "now".

@@ -259,7 +259,7 @@ public sealed partial class RuntimeCoordinator
     /// Applies the owner's per-device rules. A changed signature also raises
     /// <see cref="DeviceControlsChanged"/>.
     /// </summary>
-    public void ApplyOwnerDeviceRules(IReadOnlyList<OwnerDeviceRule> rules)
+    public void ApplyOwnerDeviceRules(IReadOnlyList<ResolvedDeviceRule> rules)
     {
         // Comparing signatures before and after keeps repeated identical rule pushes from raising
         // the event each time. The cut-off list is still re-applied either way.
