@@ -19,7 +19,8 @@ public sealed class ExternalVpnAdapter : IExternalVpnAdapter, IDisposable
     internal const long AliveBytes = 4096;
 
     private const int HttpsPort = 443;
-    private const SocketOptionName IpUnicastIf = SocketOptionName.IPUnicastInterface;
+    // IP_UNICAST_IF, which SocketOptionName has no name for.
+    private const SocketOptionName IpUnicastIf = (SocketOptionName)31;
 
     private static readonly TimeSpan ReachInterval = TimeSpan.FromSeconds(5);
 

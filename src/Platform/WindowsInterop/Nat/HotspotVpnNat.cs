@@ -604,7 +604,7 @@ public sealed class HotspotVpnNat : IDisposable
         {
             // Only UDP on port 53 is flagged as DNS for the table. TCP on port 53 is still
             // redirected but mapped as an ordinary TCP flow.
-            isDns = protocol == Ipv4Packet.UdpProtocol;
+            isDns = protocol == Ipv4Packet.ProtocolUdp;
             var tunnelDns = CurrentTunnelDns();
 
             if (tunnelDns != 0 && tunnelDns != destination)
@@ -629,7 +629,7 @@ public sealed class HotspotVpnNat : IDisposable
         // charged to the client.
         Interlocked.Add(ref CounterFor(clientAddress).BytesUp, length);
 
-        if (protocol == Ipv4Packet.TcpProtocol)
+        if (protocol == Ipv4Packet.ProtocolTcp)
         {
             NoteAckFromClient(packet, length, clientAddress, hotspotPort);
         }
@@ -737,7 +737,7 @@ public sealed class HotspotVpnNat : IDisposable
 
         Interlocked.Add(ref CounterFor(clientAddress).BytesDown, length);
 
-        if (protocol == Ipv4Packet.TcpProtocol)
+        if (protocol == Ipv4Packet.ProtocolTcp)
         {
             NoteSynAckToClient(packet, length, clientAddress, clientPort);
         }
@@ -866,7 +866,7 @@ public sealed class HotspotVpnNat : IDisposable
         // The original destination is always recorded as the mapped destination, so the reply is
         // rewritten back to the resolver the client asked, even if that equals the tunnel
         // resolver.
-        if (!table.TryMapOutbound(protocol, source, hotspotPort, DateTimeOffset.UtcNow, out var tunnelPort, destination, tcpFlags, isDns: protocol == Ipv4Packet.UdpProtocol))
+        if (!table.TryMapOutbound(protocol, source, hotspotPort, DateTimeOffset.UtcNow, out var tunnelPort, destination, tcpFlags, isDns: protocol == Ipv4Packet.ProtocolUdp))
         {
             Interlocked.Increment(ref droppedNoPort);
             return;
@@ -984,7 +984,7 @@ public sealed class HotspotVpnNat : IDisposable
     /// </summary>
     private static bool IsDhcp(ReadOnlySpan<byte> packet, int length)
     {
-        if (Ipv4Packet.Protocol(packet) != Ipv4Packet.UdpProtocol)
+        if (Ipv4Packet.Protocol(packet) != Ipv4Packet.ProtocolUdp)
         {
             return false;
         }

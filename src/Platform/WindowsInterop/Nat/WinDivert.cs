@@ -155,7 +155,7 @@ public static class WinDivert
     String filter,
     Int32 layer,
     Int16 priority,
-    UInt64 flags = 0);
+    UInt64 flags);
 
   [UnmanagedFunctionPointer(CallingConvention.StdCall)]
   internal delegate Int32 RecvDelegate(
@@ -290,7 +290,7 @@ public static class WinDivert
     String filter,
     Int32 layer,
     Int16 priority,
-    UInt64 flags)
+    UInt64 flags = 0)
   {
     // Throws with the cached load error, so preflight and open report the same text.
     var api = TryLoad(out var error) ??

@@ -33,4 +33,7 @@ internal interface IHotspotFallbackDhcpServer
 
     bool Start();
     void Stop();
+
+    /// <summary>(Re)installs the silencing of Windows' own DHCP replies.</summary>
+    bool SilenceWindowsDhcp();
 }

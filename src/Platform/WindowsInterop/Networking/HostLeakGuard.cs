@@ -76,7 +76,7 @@ public sealed class HostLeakGuard : IHostLeakGuard, IDisposable
             var dnsFilter = BuildDnsFilter(adapterIndex.Value, exemptions);
             try
             {
-                dnsHandle = WinDivert.Open(dnsFilter, WinDivert.Network, Priority, 0);
+                dnsHandle = WinDivert.Open(dnsFilter, WinDivertAddress.LayerNetwork, Priority, 0);
             }
             catch (Exception ex)
             {
@@ -90,7 +90,7 @@ public sealed class HostLeakGuard : IHostLeakGuard, IDisposable
             var ipv6Filter = BuildIpv6Filter(adapterIndex.Value);
             try
             {
-                ipv6Handle = WinDivert.Open(ipv6Filter, WinDivert.Network, Priority, 0);
+                ipv6Handle = WinDivert.Open(ipv6Filter, WinDivertAddress.LayerNetwork, Priority, 0);
             }
             catch (Exception ex)
             {

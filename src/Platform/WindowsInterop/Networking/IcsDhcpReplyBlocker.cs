@@ -106,7 +106,7 @@ internal sealed class IcsDhcpReplyBlocker : IDisposable
         DivertHandle opened;
         try
         {
-            opened = WinDivert.Open(BuildFilter(serverAddress), WinDivert.Network, Priority, 0);
+            opened = WinDivert.Open(BuildFilter(serverAddress), WinDivertAddress.LayerNetwork, Priority, 0);
         }
         catch (Exception ex)
         {

@@ -136,7 +136,7 @@ public sealed class InternetHold : IInternetHold, IDisposable
         try
         {
             foreach (var filter in filters)
-                fresh.Add(WinDivert.Open(filter, WinDivert.Network, Priority, DropFlag));
+                fresh.Add(WinDivert.Open(filter, WinDivertAddress.LayerNetwork, Priority, DropFlag));
         }
         catch (Exception ex)
         {

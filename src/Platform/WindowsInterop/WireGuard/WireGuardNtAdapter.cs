@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -131,7 +132,7 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
         {
             foreach (string cidr in peer.AllowedIPs)
             {
-                if (!cidr.Contains(':'))
+                if (!cidr.Contains(':') && IsIPv4Cidr(cidr))
                 {
                     AddAllowedIpRoute(cidr);
                     _allowedIpRoutes.Add(cidr);
@@ -424,11 +425,21 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
 
     // A /32 host route for the VPN endpoint via the physical gateway.
     // Disconnect removes it again.
-    private static void AddSplitRoute(string host, string gateway) =>
-        RunRoute($"ADD {ResolveHost(host)} MASK 255.255.255.255 {gateway} METRIC 1");
+    private static void AddSplitRoute(string host, string gateway)
+    {
+        var resolved = ResolveHost(host);
+        // If the host could not be resolved to an IP address, no route is added, because route
+        // would reject a hostname.
+        if (!IPAddress.TryParse(resolved, out _)) return;
+        RunRoute($"ADD {resolved} MASK 255.255.255.255 {gateway} METRIC 1");
+    }
 
-    private static void RemoveSplitRoute(string host) =>
-        RunRoute($"DELETE {ResolveHost(host)} MASK 255.255.255.255");
+    private static void RemoveSplitRoute(string host)
+    {
+        var resolved = ResolveHost(host);
+        if (!IPAddress.TryParse(resolved, out _)) return;
+        RunRoute($"DELETE {resolved} MASK 255.255.255.255");
+    }
 
     // Routes require an IPv4 address literal as destination.
     private static string ResolveHost(string host)
@@ -521,6 +532,18 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
         {
             RunNetsh($"interface ipv4 add dnsservers \"{AdapterName}\" {servers[i]} index={i + 1} validate=no");
         }
+    }
+
+    /// <summary>Return true if the value is an IPv4 address with an optional 0-32 prefix length.</summary>
+    private static bool IsIPv4Cidr(string cidr)
+    {
+        var slash = cidr.IndexOf('/');
+        var ip = slash < 0 ? cidr : cidr.Substring(0, slash);
+        return IPAddress.TryParse(ip, out var address)
+            && address.AddressFamily == AddressFamily.InterNetwork
+            && (slash < 0
+                || (int.TryParse(cidr.AsSpan(slash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var prefix)
+                    && prefix <= 32));
     }
 
     // Routes an AllowedIPs subnet through the tunnel interface.

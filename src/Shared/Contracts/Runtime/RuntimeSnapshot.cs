@@ -51,7 +51,11 @@ public sealed record WireGuardStatus(
     TunnelConnectionState ConnectionState,
     string? ActiveProfileId,
     DateTimeOffset? LastHandshakeAt,
-    bool IsExpectedRouteActive);
+    bool IsExpectedRouteActive)
+{
+    /// <summary>Why the last connect failed; null otherwise.</summary>
+    public string? LastError { get; init; }
+}
 
 public sealed record OpenVpnStatus(
     TunnelConnectionState ConnectionState,
