@@ -8,7 +8,7 @@ namespace Platform.WindowsInterop.OpenVpn;
 /// The app's end of OpenVPN's management interface on a loopback port. OpenVPN opens it with an
 /// "ENTER PASSWORD:" prompt (no line end), which is answered with the management password; every
 /// line after that is read on a background thread and raised as a message. Closed is raised once,
-/// when OpenVPN ends the connection or it breaks.
+/// when OpenVPN ends the connection, it breaks or the password is refused.
 /// </summary>
 public sealed class OpenVpnManagementClient : IDisposable
 {
@@ -72,8 +72,8 @@ public sealed class OpenVpnManagementClient : IDisposable
     }
 
     /// <summary>
-    /// True once OpenVPN has accepted the management password; false when it refused it, closed
-    /// the connection or did not answer in time.
+    /// True once OpenVPN has accepted the management password; false when it asked for it again,
+    /// closed the connection or did not answer in time.
     /// </summary>
     public bool WaitUntilAuthenticated(TimeSpan timeout)
     {
@@ -122,6 +122,7 @@ public sealed class OpenVpnManagementClient : IDisposable
     private void ReadLoop(NetworkStream stream)
     {
         var pending = new StringBuilder();
+        var promptAnswered = false;
         var buffer = new char[4096];
         try
         {
@@ -146,9 +147,17 @@ public sealed class OpenVpnManagementClient : IDisposable
                 }
 
                 // The prompt ends without a line break, so it is recognised on what has arrived.
+                // OpenVPN asks again after a wrong password, and answering again cannot help.
                 if (pending.ToString() == PasswordPrompt)
                 {
+                    if (promptAnswered)
+                    {
+                        log("management: the management password was refused");
+                        break;
+                    }
+
                     pending.Clear();
+                    promptAnswered = true;
                     Send(managementPassword);
                 }
             }
@@ -174,14 +183,10 @@ public sealed class OpenVpnManagementClient : IDisposable
         if (!authenticated.IsSet)
         {
             // "SUCCESS: password is correct" after the prompt, or the banner when no password is
-            // asked for. A refusal reads "ERROR: bad password".
+            // asked for.
             if (message.Kind is OpenVpnManagementMessageKind.Success or OpenVpnManagementMessageKind.Info)
             {
                 authenticated.Set();
-            }
-            else if (message.Kind == OpenVpnManagementMessageKind.Error)
-            {
-                log("management: " + line);
             }
         }
 
