@@ -9,8 +9,8 @@ namespace Platform.WindowsInterop.Clients;
 /// </summary>
 internal static class LatencyProbe
 {
-    /// <summary>A well-known internet address to measure against.</summary>
-    internal const string InternetTarget = "1.1.1.1";
+    /// <summary>A well-known internet address to measure against; tests point it at this machine.</summary>
+    internal static string InternetTarget = "1.1.1.1";
 
     /// <summary>
     /// Also the ping timeout; a reply slower than 1.5 seconds counts as unmeasured.

@@ -105,6 +105,38 @@ public sealed partial class RuntimeCoordinator
     }
 
     /// <summary>
+    /// While the internet is held, a connect narrows the hold so the VPN's servers get through.
+    /// </summary>
+    private void NarrowHeldInternet(IReadOnlyList<TunnelEndpoint> vpnServers)
+    {
+        if (_internetHold.IsActive)
+        {
+            _internetHold.NarrowForConnect(vpnServers);
+        }
+    }
+
+    /// <summary>
+    /// A connected VPN releases a held internet; a failed connect puts the full hold back.
+    /// </summary>
+    private void SettleHeldInternet(bool connected)
+    {
+        if (!_internetHold.IsActive)
+        {
+            return;
+        }
+
+        if (connected)
+        {
+            _internetHold.Release();
+            _diagnosticLog.Record("LeakGuard", "A VPN is connected; the internet is no longer held.");
+        }
+        else
+        {
+            _internetHold.Engage();
+        }
+    }
+
+    /// <summary>
     /// Peers with no endpoint host are skipped. A parse failure gives an empty endpoint list
     /// instead of throwing, so connecting still succeeds.
     /// </summary>

@@ -249,12 +249,15 @@ public sealed partial class RuntimeCoordinator
 
         EnsureEntitled("WireGuard", "start WireGuard");
         EnsureNotBusy(ShareMode.WireGuard);
+        var endpoints = GetWireGuardTunnelEndpoints(profile);
+        NarrowHeldInternet(endpoints);
         var status = _wireGuardTunnelService.Connect(profile);
+        SettleHeldInternet(status.ConnectionState == TunnelConnectionState.Connected);
         // The guard is engaged only on a connected tunnel and is pinned to the fixed WireGuard
         // adapter name.
         if (status.ConnectionState == TunnelConnectionState.Connected)
         {
-            EngageVpnLeakGuard(VpnAdapterName, GetWireGuardTunnelEndpoints(profile));
+            EngageVpnLeakGuard(VpnAdapterName, endpoints);
         }
 
         var existingSelectedUpstream = _networkAdapterInventory.GetKnownAdapters()
@@ -351,7 +354,10 @@ public sealed partial class RuntimeCoordinator
 
         EnsureEntitled("OpenVPN", "start OpenVPN");
         EnsureNotBusy(ShareMode.OpenVpn);
+        var endpoints = GetOpenVpnTunnelEndpoints(profile);
+        NarrowHeldInternet(endpoints);
         var status = _openVpnTunnelService.Connect(profile, credentials);
+        SettleHeldInternet(status.ConnectionState == TunnelConnectionState.Connected && status.AdapterName is not null);
         UpstreamSelection? selectedUpstream;
         RuntimeSnapshot updated;
 
@@ -370,7 +376,7 @@ public sealed partial class RuntimeCoordinator
             return ApplyProtectionPolicy(failed, "OpenVPN", "OpenVPN failed to connect: " + detail);
         }
 
-        EngageVpnLeakGuard(status.AdapterName, GetOpenVpnTunnelEndpoints(profile));
+        EngageVpnLeakGuard(status.AdapterName, endpoints);
 
         selectedUpstream = _networkAdapterInventory.GetKnownAdapters()
             .FirstOrDefault(adapter => string.Equals(adapter.DisplayName, status.AdapterName, StringComparison.OrdinalIgnoreCase))
@@ -470,6 +476,7 @@ public sealed partial class RuntimeCoordinator
             throw new ExternalVpnUnavailableException(reason);
         }
 
+        SettleHeldInternet(true);
         EngageVpnLeakGuard(status.AdapterName, []);
         _hotspotAdapter.SetUnownedTunnel(status.AdapterName);
 

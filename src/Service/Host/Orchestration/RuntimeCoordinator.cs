@@ -13,6 +13,9 @@ using Service.WireGuard.Profiles;
 using Service.WireGuard.Tunnel;
 using Platform.WindowsInterop;
 using Platform.WindowsInterop.Clients;
+using Platform.WindowsInterop.ExternalVpn;
+using Platform.WindowsInterop.Networking;
+using Platform.WindowsInterop.OpenVpn;
 using Service.Billing;
 using Shared.Contracts;
 using Shared.Contracts.Billing;
@@ -48,6 +51,8 @@ public sealed partial class RuntimeCoordinator
     private readonly IEntitlementService _entitlementService;
     private readonly IHostLeakGuard _hostLeakGuard;
     private readonly IExternalVpnAdapter _externalVpnAdapter;
+    private readonly IInternetHold _internetHold;
+    private HotspotBand _hotspotBand;
 
     private string _hotspotSsid = HotspotDefaults.Ssid;
     private string _hotspotPassword = HotspotDefaults.Password;
@@ -85,14 +90,16 @@ public sealed partial class RuntimeCoordinator
         IEntitlementService? entitlementService = null,
         IHostLeakGuard? hostLeakGuard = null,
         IExternalVpnAdapter? externalVpnAdapter = null,
-        DeviceControls? deviceControls = null)
+        DeviceControls? deviceControls = null,
+        IInternetHold? internetHold = null)
     {
         // Optional collaborators fall back to the Windows implementations, so tests can pass fakes
         // and production can pass nothing.
         _deviceControls = deviceControls
             ?? new DeviceControls(new BlockedDeviceStore());
-        _hostLeakGuard = hostLeakGuard ?? new WindowsHostLeakGuard();
-        _externalVpnAdapter = externalVpnAdapter ?? new WindowsExternalVpnAdapter();
+        _hostLeakGuard = hostLeakGuard ?? new HostLeakGuard();
+        _externalVpnAdapter = externalVpnAdapter ?? new ExternalVpnAdapter();
+        _internetHold = internetHold ?? new InternetHold();
         _clock = clock ?? (() => DateTimeOffset.UtcNow);
         _entitlementService = entitlementService ?? new DeviceEntitlementService();
         _stateStore = stateStore;
@@ -102,7 +109,7 @@ public sealed partial class RuntimeCoordinator
         _hotspotService = new HotspotService(hotspotAdapter);
         _wireGuardTunnelService = new WireGuardTunnelService(wireGuardTunnelAdapter);
         _openVpnTunnelService = new OpenVpnTunnelService(
-            openVpnTunnelAdapter ?? new WindowsOpenVpnTunnelAdapter());
+            openVpnTunnelAdapter ?? new OpenVpnProcessAdapter());
         _openVpnProfileImporter = openVpnProfileImporter ?? new OpenVpnProfileImporter();
         _openVpnProfileStore = openVpnProfileStore ?? new OpenVpnProfileStore();
         _networkAdapterInventory = networkAdapterInventory;
@@ -315,9 +322,10 @@ public sealed partial class RuntimeCoordinator
     }
 
     /// <summary>
-    /// Returns the last measured tunnel latency in milliseconds, if any.
+    /// Returns the last measured tunnel latency in milliseconds, if any: the round trip to the
+    /// internet target, which goes through the tunnel while one is up.
     /// </summary>
-    public int? GetTunnelLatencyMs() => LatencyProbe.Lookup("tunnel");
+    public int? GetTunnelLatencyMs() => LatencyProbe.Lookup(LatencyProbe.InternetTarget);
 
     /// <summary>
     /// Returns the configured hotspot name and password.
@@ -328,4 +336,35 @@ public sealed partial class RuntimeCoordinator
     /// Returns the Wi-Fi band the hotspot adapter uses.
     /// </summary>
     public string GetHotspotBand() => _hotspotAdapter.WifiBand;
+
+    /// <summary>
+    /// Returns the band the hotspot is asked for at its next start.
+    /// </summary>
+    public HotspotBand GetHotspotBandChoice() => _hotspotBand;
+
+    /// <summary>
+    /// Chooses the band for the next hotspot start; an adapter that cannot choose ignores it.
+    /// </summary>
+    public void SetHotspotBandChoice(HotspotBand band)
+    {
+        _hotspotBand = band;
+        _hotspotAdapter.UseBand(band);
+    }
+
+    /// <summary>
+    /// True while this PC's own internet is held until a VPN is connected.
+    /// </summary>
+    public bool IsInternetHeld => _internetHold.IsActive;
+
+    /// <summary>
+    /// Holds this PC's own internet while its VPN is down for a pause. A VPN connect narrows the
+    /// hold to its servers and releases it once the tunnel is up. Returns false when the hold
+    /// could not be put in place.
+    /// </summary>
+    public bool HoldInternet(string reason)
+    {
+        var held = _internetHold.Engage();
+        _diagnosticLog.Record("LeakGuard", held ? $"Internet held: {reason}." : $"Could not hold the internet: {reason}.");
+        return held;
+    }
 }

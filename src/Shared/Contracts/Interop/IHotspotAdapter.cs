@@ -32,6 +32,13 @@ public interface IHotspotAdapter
     }
 
     /// <summary>
+    /// The band the next start asks for. Default: ignored, by an adapter that cannot choose.
+    /// </summary>
+    void UseBand(HotspotBand band)
+    {
+    }
+
+    /// <summary>
     /// Reports whether this adapter can host a hotspot, without starting one.
     /// </summary>
     HotspotCapabilityReport CheckCapability();

@@ -1,0 +1,204 @@
+using System.IO.Compression;
+using Platform.WindowsInterop.Clients;
+using Service.ClientTracking;
+using Service.Host.Orchestration;
+using Shared.Contracts.Billing;
+using Shared.Contracts.Interop;
+using Shared.Contracts.Runtime;
+
+namespace TetherNode.Tests.Service;
+
+[Collection("AppPaths")]
+public sealed class RuntimeCoordinatorTests : IDisposable
+{
+    private readonly CoordinatorRig rig = new();
+
+    public void Dispose() => rig.Dispose();
+
+    private static HotspotClient Client(string name, string ip, string mac) =>
+        new(name, ip, mac, DateTimeOffset.UtcNow, IsOnline: true) { LastSeenAt = DateTimeOffset.UtcNow };
+
+    [Fact]
+    public void TheHotspotSharesOnlyOverAConnectedWireGuardTunnel()
+    {
+        var coordinator = rig.Start();
+        Assert.Throws<VpnRequiredException>(() => coordinator.StartHotspot("Cafe", "password123"));
+
+        var profile = coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
+        coordinator.ConnectWireGuard(profile.Id);
+        var sharing = coordinator.StartHotspot("Cafe", "password123");
+
+        Assert.Equal((HotspotOperationalState.On, ProtectionState.Ready), (sharing.HotspotState, sharing.ProtectionState));
+        Assert.Equal("WireShare-VPN", rig.Hotspot.Upstream);
+        Assert.Equal("WireShare-VPN", rig.LeakGuard.EngagedOn);
+        Assert.NotNull(rig.Hotspot.Sharing);
+
+        var after = coordinator.DisconnectWireGuard();
+        Assert.Equal(HotspotOperationalState.Off, after.HotspotState);
+        Assert.Equal(HotspotOperationalState.Off, rig.Hotspot.State);
+        Assert.Null(rig.LeakGuard.EngagedOn);
+    }
+
+    [Fact]
+    public void TheHotspotSharesAnOpenVpnTunnelConnectedWithCredentials()
+    {
+        var coordinator = rig.Start();
+        var profile = coordinator.ImportOpenVpnProfile("office", CoordinatorRig.OpenVpnConfig);
+        Assert.True(profile.RequiresCredentials);
+
+        coordinator.ConnectOpenVpn(profile.Id, new OpenVpnCredentials("ana", "secret"));
+        var sharing = coordinator.StartHotspot("Cafe", "password123");
+
+        Assert.Equal("ana", rig.OpenVpn.Credentials?.Username);
+        Assert.Equal((HotspotOperationalState.On, ProtectionState.Ready), (sharing.HotspotState, sharing.ProtectionState));
+        Assert.Equal("OpenVPN TAP-Windows6", rig.Hotspot.Upstream);
+
+        Assert.Equal(HotspotOperationalState.Off, coordinator.DisconnectOpenVpn().HotspotState);
+        Assert.Equal(HotspotOperationalState.Off, rig.Hotspot.State);
+    }
+
+    [Fact]
+    public void AnUnhealthyTunnelBlocksForwardingUntilItRecoversAndShutsSharingDownAfterTheGrace()
+    {
+        var coordinator = rig.Start();
+        coordinator.ConnectWireGuard(coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig).Id);
+        coordinator.StartHotspot("Cafe", "password123");
+        var connected = rig.WireGuard.Status;
+
+        rig.WireGuard.Status = connected with { ConnectionState = TunnelConnectionState.Unhealthy };
+        var blocked = coordinator.ReEvaluatePath();
+        Assert.Equal((HotspotOperationalState.On, ProtectionState.Blocked), (blocked.HotspotState, blocked.ProtectionState));
+        Assert.Equal(1, rig.Hotspot.ForwardingBlocks);
+
+        rig.WireGuard.Status = connected;
+        Assert.Equal(ProtectionState.Ready, coordinator.ReEvaluatePath().ProtectionState);
+
+        rig.WireGuard.Status = connected with { ConnectionState = TunnelConnectionState.Unhealthy };
+        coordinator.ReEvaluatePath();
+        rig.Now += TimeSpan.FromSeconds(46);
+        var shutDown = coordinator.ReEvaluatePath();
+        Assert.Equal(HotspotOperationalState.Off, shutDown.HotspotState);
+        Assert.Equal(TunnelConnectionState.Disconnected, shutDown.WireGuard.ConnectionState);
+    }
+
+    [Fact]
+    public async Task AnEntitlementThatTurnsBlockedStopsEverythingAndRefusesEveryStart()
+    {
+        var coordinator = rig.Start();
+        var profile = coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
+        coordinator.ConnectWireGuard(profile.Id);
+        coordinator.StartHotspot("Cafe", "password123");
+
+        rig.Entitlement.Current = EntitlementSnapshot.Blocked("The subscription has ended.");
+        var stopped = await coordinator.RefreshEntitlementAsync();
+
+        Assert.False(stopped.CanUseApp);
+        Assert.Equal(HotspotOperationalState.Off, rig.Hotspot.State);
+        Assert.Equal(TunnelConnectionState.Disconnected, rig.WireGuard.Status.ConnectionState);
+        Assert.Null(rig.Hotspot.Sharing);
+        var refusal = Assert.Throws<EntitlementRequiredException>(() => coordinator.StartHotspot("Cafe", "password123"));
+        Assert.Equal("The subscription has ended.", refusal.Message);
+        Assert.Throws<EntitlementRequiredException>(() => coordinator.ConnectWireGuard(profile.Id));
+        Assert.Throws<EntitlementRequiredException>(() => coordinator.ImportOpenVpnProfile("office", CoordinatorRig.OpenVpnConfig));
+        Assert.Throws<EntitlementRequiredException>(() => coordinator.AttachExternalVpn("vpn-app"));
+    }
+
+    [Fact]
+    public void DeviceControlsReachTheCutOffListAndABlockOutlivesTheCoordinator()
+    {
+        var coordinator = rig.Start();
+        HotspotClient phone = Client("Phone", "192.168.137.10", "AA-BB-CC-00-00-01"), laptop = Client("Laptop", "192.168.137.11", "AA-BB-CC-00-00-02");
+        coordinator.ReplaceClients([phone, laptop]);
+
+        coordinator.BlockClient(phone.MacAddress, "Phone");
+        coordinator.DisconnectClient(laptop);
+        Assert.Equal([phone.IpAddress, laptop.IpAddress], rig.Hotspot.CutOff.Select(address => address.ToString()).Order());
+
+        coordinator.ForgetClient(HotspotClientTracker.KeyFor(laptop));
+        Assert.True(coordinator.UnblockClient(phone.MacAddress));
+        Assert.Empty(rig.Hotspot.CutOff);
+
+        coordinator.BlockClient(phone.MacAddress, "Phone");
+        var next = rig.Start();
+        next.ReplaceClients([phone]);
+        Assert.Equal(phone.MacAddress, Assert.Single(next.GetBlockedDevices()).MacAddress);
+        Assert.Equal(ClientControl.Blocked, Assert.Single(next.GetClients()).Control);
+    }
+
+    [Fact]
+    public void TheStartupRestoreBringsBackTheHotspotUpstreamAndShareMode()
+    {
+        var coordinator = rig.Start();
+        coordinator.SaveHotspotConfiguration("Cafe", "password123");
+        coordinator.SelectUpstream("eth0", ShareMode.OpenVpn);
+
+        var next = rig.Start();
+
+        Assert.Equal(("Cafe", "password123"), next.GetHotspotConfiguration());
+        Assert.Equal(ShareMode.OpenVpn, next.GetSnapshot().ShareMode);
+        Assert.Equal("eth0", next.GetSnapshot().SelectedUpstream?.AdapterId);
+    }
+
+    [Fact]
+    public void AHeldInternetIsNarrowedForAConnectAndReleasedOnceTheVpnIsUp()
+    {
+        var coordinator = rig.Start();
+        var profile = coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
+
+        Assert.True(coordinator.HoldInternet("VPN paused (Sleep)"));
+        Assert.True(coordinator.IsInternetHeld);
+
+        rig.WireGuard.Fails = true;
+        coordinator.ConnectWireGuard(profile.Id);
+        Assert.Equal(new TunnelEndpoint("vpn.example.test", 51820), Assert.Single(rig.Hold.NarrowedTo!));
+        Assert.True(coordinator.IsInternetHeld);
+
+        rig.WireGuard.Fails = false;
+        coordinator.ConnectWireGuard(profile.Id);
+        Assert.False(coordinator.IsInternetHeld);
+    }
+
+    [Fact]
+    public void TheBandChoiceReachesTheHotspotAdapter()
+    {
+        var coordinator = rig.Start();
+        coordinator.SetHotspotBandChoice(HotspotBand.TwoPointFourGigahertz);
+
+        Assert.Equal(HotspotBand.TwoPointFourGigahertz, rig.Hotspot.Band);
+        Assert.Equal(HotspotBand.TwoPointFourGigahertz, coordinator.GetHotspotBandChoice());
+    }
+
+    [Fact]
+    public void TheDiagnosticsExportHoldsTheRecentEvents()
+    {
+        var coordinator = rig.Start();
+        coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
+
+        using var bundle = ZipFile.OpenRead(coordinator.ExportDiagnostics());
+        using var events = new StreamReader(bundle.GetEntry("events.txt")!.Open());
+
+        Assert.Contains("[WireGuard] Imported profile 'home'.", events.ReadToEnd());
+    }
+
+    [Fact]
+    public void TheTunnelLatencyIsLookedUpByTheAddressPinged()
+    {
+        var coordinator = rig.Start();
+        var target = LatencyProbe.InternetTarget;
+        LatencyProbe.InternetTarget = "127.0.0.1";
+        try
+        {
+            int? latency = null;
+            for (var tries = 0; tries < 50 && latency is null; tries++, Thread.Sleep(100))
+            {
+                latency = coordinator.GetTunnelLatencyMs();
+            }
+
+            Assert.NotNull(latency);
+        }
+        finally
+        {
+            LatencyProbe.InternetTarget = target;
+        }
+    }
+}
