@@ -22,7 +22,7 @@ public sealed class DiagnosticsBundleExporter
     /// </summary>
     public string Export()
     {
-        var path = AppPaths.File($"diagnostics-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}.zip");
+        var path = AppPaths.File($"diagnostics-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss-fff}.zip");
         using var bundle = ZipFile.Open(path, ZipArchiveMode.Create);
         using (var writer = new StreamWriter(bundle.CreateEntry("events.txt").Open()))
         {
