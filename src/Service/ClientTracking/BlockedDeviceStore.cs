@@ -11,7 +11,14 @@ namespace Service.ClientTracking
     /// A blocked device, by MAC address. ByOwner marks a block the team owner set, which only the
     /// owner's rules lift.
     /// </summary>
-    public sealed record BlockedDevice(string MacAddress, string? Name, string? DeviceKey, bool ByOwner);
+    public sealed record BlockedDevice(string MacAddress, string? Name, string? DeviceKey, bool ByOwner)
+    {
+        /// <summary>
+        /// When the block was made, which the computer report sends with it; blocks saved before
+        /// it was kept read as MinValue.
+        /// </summary>
+        public DateTimeOffset BlockedAt { get; init; }
+    }
 
     /// <summary>
     /// The MAC block list, saved to the data folder on every change so a block survives a restart.
@@ -46,7 +53,7 @@ namespace Service.ClientTracking
             lock (gate)
             {
                 blocked.RemoveAll(device => Matches(device, macAddress));
-                blocked.Add(new BlockedDevice(macAddress, name, deviceKey, byOwner));
+                blocked.Add(new BlockedDevice(macAddress, name, deviceKey, byOwner) { BlockedAt = DateTimeOffset.UtcNow });
                 Save();
             }
         }

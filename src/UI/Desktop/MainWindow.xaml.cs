@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Platform.WindowsInterop.ExternalVpn;
@@ -450,8 +451,6 @@ public partial class MainWindow : Window
 
     private async void ToggleHotspot_Click(object sender, RoutedEventArgs e) => await RunAsync(dashboard.ToggleHotspotAsync);
 
-    private async void ToggleVpn_Click(object sender, RoutedEventArgs e) => await RunAsync(dashboard.ToggleActiveVpnAsync);
-
     private void BrowseWireGuard_Click(object sender, RoutedEventArgs e)
     {
         if (Browse("WireGuard profile (*.conf)|*.conf|All files (*.*)|*.*") is { } path)
@@ -491,6 +490,16 @@ public partial class MainWindow : Window
     private void OpenVpnPassword_Changed(object? sender, EventArgs e) => dashboard.OpenVpnPassword = OpenVpnPasswordBox.Password;
 
     private async void RefreshExternalVpns_Click(object sender, RoutedEventArgs e) => await RunAsync(dashboard.RefreshExternalVpnsAsync);
+
+    private void ExternalVpn_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Both lists show the one choice: a list that does not hold it only drops its own
+        // selection, which must not clear the choice.
+        if (e.AddedItems.Count > 0)
+        {
+            dashboard.SelectedExternalVpn = (ExternalVpnItemViewModel)e.AddedItems[0]!;
+        }
+    }
 
     private void ToggleOtherAdapters_Click(object sender, RoutedEventArgs e) => dashboard.ToggleOtherExternalAdapters();
 
@@ -532,6 +541,15 @@ public partial class MainWindow : Window
     private void SetupNext_Click(object sender, RoutedEventArgs e) => dashboard.SetupGuideNext();
 
     private void SetupBack_Click(object sender, RoutedEventArgs e) => dashboard.SetupGuideBack();
+
+    private async void SetupConnect_Click(object sender, RoutedEventArgs e)
+    {
+        // The one switch would turn a connected VPN off; here the button only connects.
+        if (!dashboard.IsAnyVpnConnected)
+        {
+            await RunAsync(dashboard.ToggleActiveVpnAsync);
+        }
+    }
 
     private async void SetupSaveHotspot_Click(object sender, RoutedEventArgs e)
     {
