@@ -34,8 +34,8 @@ public sealed class ComputerReporter : IDisposable
     /// <summary>Upper bound for a server-requested report interval.</summary>
     private static readonly TimeSpan ManagementBackoffCap = TimeSpan.FromMinutes(30);
 
-    private const string EventsPath = "computers/events";
-    private const string StatusPath = "computers/status";
+    private const string EventsPath = ReportingRoutes.Events;
+    private const string StatusPath = ReportingRoutes.Status;
     private const string DeviceKeyFileName = "device-keys.dat";
     private const string ReportQueueFileName = "report-queue.json";
     private const string BusyCode = "server_busy";

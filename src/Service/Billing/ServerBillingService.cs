@@ -47,8 +47,22 @@ public sealed class ServerBillingService : IBillingService
             return new BillingLinkResult(false, call.Message, null, BillingNotConfigured: false, NoPlan: true);
         }
 
-        // Reached only after the NotAvailable and PlanRequired codes have been handled, since
-        // Result would report them as plain failures without their flags.
+        // A server that reports an existing subscription gets no link; the flag lets the caller
+        // offer a plan change instead of a new checkout.
+        if (call.Code == ApiCodes.AlreadySubscribed)
+        {
+            return new BillingLinkResult(false, call.Message, null, AlreadySubscribed: true);
+        }
+
+        // Too many devices sets the Requested flag instead, so the caller can steer the user to
+        // removing a device before buying.
+        if (call.Code == ApiCodes.TooManyDevices)
+        {
+            return new BillingLinkResult(false, call.Message, null, Requested: true);
+        }
+
+        // Reached only after the codes above have been handled, since Result would report them
+        // as plain failures without their flags.
         return Result(call, "Ödeme sayfası hazırlandı.", _client.ServerAddress);
     }
 

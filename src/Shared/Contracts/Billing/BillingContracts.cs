@@ -7,14 +7,16 @@ namespace Shared.Contracts.Billing;
 
 /// <summary>
 /// Only Succeeded and Message are required. A result built with just those two carries no Url, and
-/// both AlreadySubscribed and Requested are false.
+/// AlreadySubscribed, Requested, BillingNotConfigured and NoPlan are all false.
 /// </summary>
 public sealed record BillingLinkResult(
     bool Succeeded,
     string Message,
     Uri? Url = null,
     bool AlreadySubscribed = false,
-    bool Requested = false);
+    bool Requested = false,
+    bool BillingNotConfigured = false,
+    bool NoPlan = false);
 
 public sealed record PlanChangeResult(bool Succeeded, string Message, Uri? PaymentUrl = null);
 

@@ -65,7 +65,11 @@ public enum ComputerSharingState
     NotSharing,
     Preparing,
     Sharing,
-    KillSwitch
+    KillSwitch,
+    /// <summary>The hotspot is off: the same value as NotSharing.</summary>
+    Off = NotSharing,
+    /// <summary>The hotspot is on and sharing not yet confirmed: the same value as Preparing.</summary>
+    Starting = Preparing
 }
 
 /// <summary>
@@ -78,4 +82,25 @@ public static class DeviceControlKinds
     public const string Unblock = "unblock";
     public const string Disconnected = "disconnected";
     public const string Blocked = "blocked";
+}
+
+/// <summary>
+/// The kinds a connected device is reported as (ConnectedDeviceReport.DeviceType).
+/// </summary>
+public static class DeviceTypes
+{
+    public const string Desktop = "desktop";
+    public const string Mobile = "mobile";
+    public const string Tablet = "tablet";
+    public const string Console = "console";
+}
+
+/// <summary>
+/// The change stream (ServerChangeListener.Route) is server-sent events: each line that starts
+/// with this prefix tells the computer that something changed for it. Other lines keep the
+/// connection alive.
+/// </summary>
+public static class ServerChangeHub
+{
+    public const string NotificationPrefix = "data:";
 }

@@ -59,5 +59,18 @@ public sealed record AppUpdateInfo(
 public sealed record CheckoutRequest(PlanCode Plan);
 
 /// <summary>Result of a plan change. Plan is the new plan; Message
-/// is the user-facing confirmation.</summary>
-public sealed record PlanChangeResponse(PlanCode Plan, string Message);
+/// is the user-facing confirmation. PaymentUrl is the page to pay on
+/// when the change needs a payment first, and null when it is done.</summary>
+public sealed record PlanChangeResponse(PlanCode Plan, string Message, string? PaymentUrl = null);
+
+/// <summary>A page for the browser: checkout, the billing portal or the account portal.</summary>
+public sealed record LinkResponse(string? Url);
+
+/// <summary>Which page of the account portal to link to; null for the portal itself.</summary>
+public sealed record PortalLinkRequest(string? Page);
+
+/// <summary>The account's computers and the most its plan allows.</summary>
+public sealed record DeviceListResponse(IReadOnlyList<DeviceListItem> Devices, int Limit);
+
+/// <summary>One computer on the account; IsCurrent marks the one asking.</summary>
+public sealed record DeviceListItem(string Id, string Name, DateTimeOffset LastSeenAtUtc, bool IsCurrent);
