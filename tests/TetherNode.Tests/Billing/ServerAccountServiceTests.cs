@@ -41,6 +41,20 @@ public class ServerAccountServiceTests
         Assert.Null(accounts.CurrentAccount);
     }
 
+    [Fact]
+    public async Task A_401_ends_the_session_with_the_servers_reason()
+    {
+        var server = new FakeLicensingServer()
+            .Answer(HttpMethod.Get, Endpoints.Account, HttpStatusCode.Unauthorized, new ApiError(ApiErrorCodes.Unauthorized, "Signed out from the portal."));
+        if (!await server.SignedInAsync())
+            return;
+        var accounts = new ServerAccountService(server.Client, server.Session);
+
+        Assert.False(await accounts.TermsOutdatedAsync());
+        Assert.Null(accounts.CurrentAccount);
+        Assert.Equal("Signed out from the portal.", accounts.SignedOutBecause);
+    }
+
     [Theory]
     [InlineData("12345", 0)]
     [InlineData("654 321", 1)]
