@@ -87,7 +87,15 @@ sealed class Store<T>(string path, JsonSerializerOptions options) : JsonFileStor
 /// A plain JSON file that holds a secret the program minted itself, such as the device-key
 /// secret.
 /// </summary>
-sealed class JsonKeyStore<T>(string path, TrustStoreRecovery recovery) : JsonFileStore<T>(path, SerializerOptions.Options) where T : class;
+sealed class JsonKeyStore<T> : JsonFileStore<T> where T : class
+{
+  /// <param name="recovery">Who replaces the secret when the file is missing or unreadable;
+  /// the store itself reads such a file as absent.</param>
+  public JsonKeyStore(string path, TrustStoreRecovery recovery)
+    : base(path, SerializerOptions.Options)
+  {
+  }
+}
 
 /// <summary>
 /// Who mends a key store whose file is missing or unreadable: the store reads it as absent.
