@@ -19,7 +19,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
         new(name, ip, mac, DateTimeOffset.UtcNow, IsOnline: true) { LastSeenAt = DateTimeOffset.UtcNow };
 
     [Fact]
-    public void TheHotspotSharesOnlyOverAConnectedWireGuardTunnel()
+    public void The_hotspot_shares_only_over_a_connected_wireguard_tunnel()
     {
         var coordinator = rig.Start();
         Assert.Throws<VpnRequiredException>(() => coordinator.StartHotspot("Cafe", "password123"));
@@ -40,7 +40,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void TheHotspotSharesAnOpenVpnTunnelConnectedWithCredentials()
+    public void The_hotspot_shares_an_openvpn_tunnel_connected_with_credentials()
     {
         var coordinator = rig.Start();
         var profile = coordinator.ImportOpenVpnProfile("office", CoordinatorRig.OpenVpnConfig);
@@ -58,7 +58,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void AnUnhealthyTunnelBlocksForwardingUntilItRecoversAndShutsSharingDownAfterTheGrace()
+    public void An_unhealthy_tunnel_blocks_forwarding_until_it_recovers_and_shuts_sharing_down_after_the_grace()
     {
         var coordinator = rig.Start();
         coordinator.ConnectWireGuard(coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig).Id);
@@ -82,7 +82,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public async Task AnEntitlementThatTurnsBlockedStopsEverythingAndRefusesEveryStart()
+    public async Task An_entitlement_that_turns_blocked_stops_everything_and_refuses_every_start()
     {
         var coordinator = rig.Start();
         var profile = coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
@@ -104,7 +104,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void DeviceControlsReachTheCutOffListAndABlockOutlivesTheCoordinator()
+    public void Device_controls_reach_the_cut_off_list_and_a_block_outlives_the_coordinator()
     {
         var coordinator = rig.Start();
         HotspotClient phone = Client("Phone", "192.168.137.10", "AA-BB-CC-00-00-01"), laptop = Client("Laptop", "192.168.137.11", "AA-BB-CC-00-00-02");
@@ -126,7 +126,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void TheStartupRestoreBringsBackTheHotspotUpstreamAndShareMode()
+    public void The_startup_restore_brings_back_the_hotspot_upstream_and_share_mode()
     {
         var coordinator = rig.Start();
         coordinator.SaveHotspotConfiguration("Cafe", "password123");
@@ -140,7 +140,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void AHeldInternetIsNarrowedForAConnectAndReleasedOnceTheVpnIsUp()
+    public void A_held_internet_is_narrowed_for_a_connect_and_released_once_the_vpn_is_up()
     {
         var coordinator = rig.Start();
         var profile = coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
@@ -159,7 +159,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void TheBandChoiceReachesTheHotspotAdapter()
+    public void The_band_choice_reaches_the_hotspot_adapter()
     {
         var coordinator = rig.Start();
         coordinator.SetHotspotBandChoice(HotspotBand.TwoPointFourGigahertz);
@@ -169,7 +169,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void TheDiagnosticsExportHoldsTheRecentEvents()
+    public void The_diagnostics_export_holds_the_recent_events()
     {
         var coordinator = rig.Start();
         coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig);
@@ -181,7 +181,7 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public void TheTunnelLatencyIsLookedUpByTheAddressPinged()
+    public void The_tunnel_latency_is_looked_up_by_the_address_pinged()
     {
         var coordinator = rig.Start();
         var target = LatencyProbe.InternetTarget;
