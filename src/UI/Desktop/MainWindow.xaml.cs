@@ -45,6 +45,7 @@ public partial class MainWindow : Window
     private readonly TrayIcon tray = new();
     private readonly SleepWatcher sleepWatcher = new();
     private readonly NetworkChangeWatcher networkWatcher = new();
+    private readonly RecoveryCoordinator addressChanges;
     private readonly DispatcherTimer pollTimer = new() { Interval = PollInterval };
     /// <summary>One recovery at a time: a wake and a network change often come together.</summary>
     private readonly SemaphoreSlim recovery = new(1, 1);
@@ -131,6 +132,8 @@ public partial class MainWindow : Window
         // Raised from the reporter's thread when the owner's rules change a block.
         coordinator.DeviceControlsChanged += (_, _) => Dispatcher.InvokeAsync(dashboard.RefreshDevices);
         pollTimer.Tick += async (_, _) => await dashboard.PollAsync();
+        // A settled burst of address changes re-checks the path at once, not at the next poll.
+        addressChanges = new RecoveryCoordinator(() => Dispatcher.InvokeAsync(dashboard.PollAsync));
 
         tray.Pinned = Preferences.Current.KeepRunningInTray;
         tray.OpenRequested += (_, _) => BringBack();
@@ -210,6 +213,7 @@ public partial class MainWindow : Window
         pollTimer.Start();
         sleepWatcher.Start();
         networkWatcher.Start();
+        addressChanges.Start();
 
         // Brings back the VPN that was on at the last quit, when the person asked for that.
         var preferences = Preferences.Current;
@@ -238,6 +242,7 @@ public partial class MainWindow : Window
         pollTimer.Stop();
         sleepWatcher.Dispose();
         networkWatcher.Dispose();
+        addressChanges.Dispose();
         serverChanges.Dispose();
         reporter.Dispose();
         entitlement.Dispose();
