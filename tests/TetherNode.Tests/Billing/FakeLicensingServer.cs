@@ -37,17 +37,14 @@ sealed class FakeLicensingServer : HttpMessageHandler
     }
 
     /// <summary>
-    /// Signs in through ServerAccountService. The session is kept with DPAPI, which exists only on
-    /// Windows: elsewhere this answers false and the test stops here.
+    /// Signs in through ServerAccountService. The session is kept with DPAPI, so the tests that call
+    /// this are WindowsFact or WindowsTheory.
     /// </summary>
-    public async Task<bool> SignedInAsync()
+    public async Task SignInAsync()
     {
-        if (!OperatingSystem.IsWindows())
-            return false;
         Answer(HttpMethod.Post, Endpoints.SignIn, HttpStatusCode.OK,
             new SessionResponse("session-token", new AccountDto("fan@example.com", DateTimeOffset.UtcNow)));
         Assert.True((await new ServerAccountService(Client, Session).SignInAsync("fan@example.com", "secret123")).Succeeded);
-        return true;
     }
 
     /// <summary>

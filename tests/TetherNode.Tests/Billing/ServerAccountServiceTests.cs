@@ -41,13 +41,12 @@ public class ServerAccountServiceTests
         Assert.Null(accounts.CurrentAccount);
     }
 
-    [Fact]
+    [WindowsFact]
     public async Task A_401_ends_the_session_with_the_servers_reason()
     {
         var server = new FakeLicensingServer()
             .Answer(HttpMethod.Get, Endpoints.Account, HttpStatusCode.Unauthorized, new ApiError(ApiErrorCodes.Unauthorized, "Signed out from the portal."));
-        if (!await server.SignedInAsync())
-            return;
+        await server.SignInAsync();
         var accounts = new ServerAccountService(server.Client, server.Session);
 
         Assert.False(await accounts.TermsOutdatedAsync());

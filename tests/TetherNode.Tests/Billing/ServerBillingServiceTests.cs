@@ -29,15 +29,14 @@ public class ServerBillingServiceTests
         Assert.Empty(server.Requests);
     }
 
-    [Theory]
+    [WindowsTheory]
     [InlineData(ApiErrorCodes.SubscriptionExists, true, false)]
     [InlineData(ApiErrorCodes.SeatsExceeded, false, true)]
     public async Task A_checkout_refusal_sets_the_flag_onboarding_reads(string code, bool alreadySubscribed, bool requested)
     {
         var server = new FakeLicensingServer()
             .Answer(HttpMethod.Post, ApiRoutes.BillingCheckout, HttpStatusCode.Conflict, new ApiError(code, "Not now."));
-        if (!await server.SignedInAsync())
-            return;
+        await server.SignInAsync();
 
         var result = await new ServerBillingService(server.Client, server.Session).CreateCheckoutAsync(PlanCode.Pro);
 

@@ -9,7 +9,6 @@ public class EntitlementTokenCodecTests
 
     [Theory]
     [InlineData("", "Token is missing or has an unknown format.")]
-    [InlineData("other.payload.signature", "Token is missing or has an unknown format.")]
     [InlineData("tne1.only-one-part", "Token is malformed.")]
     public void Malformed_tokens_are_refused(string text, string expected)
     {

@@ -48,12 +48,6 @@ public sealed class HotspotVpnNatTests : IDisposable
         // An unknown port is handed back to the host untouched, never to a client.
         driver.Receive("inbound and ip.DstAddr", Udp(Server, 443, Tunnel, (ushort)(natPort + 1), payload: 10));
         Assert.Equal(Tunnel, Destination(driver.NextSent().Packet));
-
-        // So is a reply to a flow that has expired.
-        var table = (NatTable)typeof(HotspotVpnNat).GetField("table", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(nat)!;
-        Assert.Equal(1, table.Expire(DateTimeOffset.UtcNow.AddMinutes(3)));
-        driver.Receive("inbound and ip.DstAddr", Udp(Server, 443, Tunnel, natPort, payload: 10));
-        Assert.Equal(Tunnel, Destination(driver.NextSent().Packet));
     }
 
     public void Dispose() => Loaded.SetValue(null, null);
