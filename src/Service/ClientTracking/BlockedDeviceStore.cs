@@ -46,14 +46,15 @@ namespace Service.ClientTracking
         }
 
         /// <summary>
-        /// A second block of the same MAC replaces the first.
+        /// A second block of the same MAC replaces the first, and keeps when the first was made.
         /// </summary>
         public void Block(string macAddress, string? name, string? deviceKey, bool byOwner)
         {
             lock (gate)
             {
+                var blockedAt = blocked.FirstOrDefault(device => Matches(device, macAddress))?.BlockedAt ?? DateTimeOffset.UtcNow;
                 blocked.RemoveAll(device => Matches(device, macAddress));
-                blocked.Add(new BlockedDevice(macAddress, name, deviceKey, byOwner) { BlockedAt = DateTimeOffset.UtcNow });
+                blocked.Add(new BlockedDevice(macAddress, name, deviceKey, byOwner) { BlockedAt = blockedAt });
                 Save();
             }
         }

@@ -100,6 +100,8 @@ public partial class MainWindow : Window
             planMayHaveChanged: () => _ = RefreshPlanAsync(),
             deviceRulesReceived: coordinator.ApplyOwnerDeviceRules);
         reporter.Start();
+        // Every licence answer the service accepts, its own background refresh included.
+        entitlement.PlanChecked += (_, _) => reporter.PlanChecked();
         serverChanges = new ServerChangeListener(client, session, () =>
         {
             reporter.Nudge();
@@ -128,6 +130,10 @@ public partial class MainWindow : Window
             {
                 _ = onboarding.EnsureDevicesLoadedAsync();
             }
+            else if (e.PropertyName is nameof(DashboardViewModel.HeroHeadline) or nameof(DashboardViewModel.HeroDetail))
+            {
+                UpdateTrayText();
+            }
         };
         // Raised from the reporter's thread when the owner's rules change a block.
         coordinator.DeviceControlsChanged += (_, _) => Dispatcher.InvokeAsync(dashboard.RefreshDevices);
@@ -136,6 +142,7 @@ public partial class MainWindow : Window
         addressChanges = new RecoveryCoordinator(() => Dispatcher.InvokeAsync(dashboard.PollAsync));
 
         tray.Pinned = Preferences.Current.KeepRunningInTray;
+        UpdateTrayText();
         tray.OpenRequested += (_, _) => BringBack();
         tray.QuitRequested += (_, _) => Quit();
         dashboard.Settings.PropertyChanged += (_, e) =>
@@ -167,6 +174,9 @@ public partial class MainWindow : Window
     /// window hides itself once loaded.
     /// </summary>
     public bool StartInTray { get; set; }
+
+    /// <summary>The tray's hover text: the dashboard's state in a single glance.</summary>
+    private void UpdateTrayText() => tray.SetHoverText(dashboard.HeroHeadline + "\n" + dashboard.HeroDetail);
 
     /// <summary>Shows the window again, from the tray or from a second launch.</summary>
     public void BringBack()
@@ -273,8 +283,8 @@ public partial class MainWindow : Window
     };
 
     /// <summary>
-    /// The server says the plan may have changed: the licence is fetched again, and the reporter
-    /// told it was.
+    /// The server says the plan may have changed: the licence is fetched again. An accepted answer
+    /// reaches the reporter through the entitlement service's PlanChecked.
     /// </summary>
     private async Task RefreshPlanAsync()
     {
@@ -286,8 +296,6 @@ public partial class MainWindow : Window
         {
             // The background refresh tries again on its own schedule.
         }
-
-        reporter.PlanChecked();
     }
 
     /// <summary>

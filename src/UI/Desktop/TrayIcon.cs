@@ -60,6 +60,12 @@ public sealed class TrayIcon : IDisposable
     }
 
     /// <summary>
+    /// Sets the text shown while the pointer rests on the icon. Windows takes at most 127
+    /// characters and a longer text throws, so the rest is cut off.
+    /// </summary>
+    public void SetHoverText(string text) => icon.Text = text.Length > 127 ? text[..127] : text;
+
+    /// <summary>
     /// Shows a balloon notification with a title and a short message.
     /// </summary>
     public void Notify(string title, string message)

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Platform.WindowsInterop.Clients;
+using Service.Billing;
 using Service.ClientTracking;
 using Service.Host.Orchestration;
 using Shared.Contracts.Billing;
@@ -123,6 +124,11 @@ public sealed class RuntimeCoordinatorTests : IDisposable
         next.ReplaceClients([phone]);
         Assert.Equal(phone.MacAddress, Assert.Single(next.GetBlockedDevices()).MacAddress);
         Assert.Equal(ClientControl.Blocked, Assert.Single(next.GetClients()).Control);
+
+        // Every push of the owner's rules blocks again; the block keeps when it was made.
+        var blockedAt = Assert.Single(next.GetBlockedDevices()).BlockedAt;
+        next.ApplyOwnerDeviceRules([new ResolvedDeviceRule("owner-phone", "block", "Phone", phone.MacAddress, HotspotClientTracker.KeyFor(phone))]);
+        Assert.Equal(blockedAt, Assert.Single(next.GetBlockedDevices()).BlockedAt);
     }
 
     [Fact]

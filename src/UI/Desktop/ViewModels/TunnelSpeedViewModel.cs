@@ -34,8 +34,6 @@ public sealed class TunnelSpeedViewModel : INotifyPropertyChanged
 
     public string TunnelName => tunnelName ?? "No tunnel";
 
-    public bool HasTunnel => tunnelName is not null;
-
     public string DownText => ThroughputMeter.Format(meter.Current.DownBitsPerSecond);
 
     public string UpText => ThroughputMeter.Format(meter.Current.UpBitsPerSecond);
