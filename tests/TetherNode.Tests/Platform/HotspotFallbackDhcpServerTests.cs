@@ -41,6 +41,17 @@ public class HotspotFallbackDhcpServerTests
         Assert.Equal(DhcpMessageType.Ack, Answer(Packet(Request, Laptop, offer.LeaseAddress, null), leases)!.MessageType);
     }
 
+    [Fact]
+    public void A_fallback_whose_dhcp_cannot_bind_leaves_neither_nat_nor_a_retrying_server()
+    {
+        var nat = new FakeNat();
+        var dhcp = new BusyPortDhcp();
+
+        Assert.False(new HotspotConnectivityFallback(nat, dhcp).Start());
+        Assert.False(nat.Up);
+        Assert.False(dhcp.Retrying);
+    }
+
     static DhcpResponse? Answer(byte[] request, DhcpLeaseBook leases)
         => HotspotFallbackDhcpServer.TryCreateResponse(request, Server,
             IPAddress.Parse(HotspotFallbackDhcpServer.FirstLeaseAddressText), [Resolver], leases);
@@ -74,5 +85,32 @@ public class HotspotFallbackDhcpServerTests
 
         packet.Add(255);
         return packet.ToArray();
+    }
+
+    sealed class FakeNat : IWinNatGateway
+    {
+        public bool Up { get; private set; }
+        public bool EnsureStarted() => Up = true;
+        public void Stop() => Up = false;
+    }
+
+    /// <summary>
+    /// Port 67 is taken: a start fails, and, as the real server does, keeps retrying the bind
+    /// until it is stopped.
+    /// </summary>
+    sealed class BusyPortDhcp : IHotspotFallbackDhcpServer
+    {
+        public bool Retrying { get; private set; }
+        public bool IsRunning => false;
+        public Action<string>? Log { get; set; }
+        public Func<IPAddress[]>? DnsProvider { get; set; }
+        public bool Start()
+        {
+            Retrying = true;
+            return false;
+        }
+
+        public void Stop() => Retrying = false;
+        public bool SilenceWindowsDhcp() => false;
     }
 }

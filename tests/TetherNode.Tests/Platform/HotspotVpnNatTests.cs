@@ -48,6 +48,10 @@ public sealed class HotspotVpnNatTests : IDisposable
         // An unknown port is handed back to the host untouched, never to a client.
         driver.Receive("inbound and ip.DstAddr", Udp(Server, 443, Tunnel, (ushort)(natPort + 1), payload: 10));
         Assert.Equal(Tunnel, Destination(driver.NextSent().Packet));
+
+        // Stopping wakes every worker blocked in a receive.
+        nat.Dispose();
+        Assert.Equal(0, driver.Receiving);
     }
 
     public void Dispose() => Loaded.SetValue(null, null);
@@ -74,13 +78,16 @@ public sealed class HotspotVpnNatTests : IDisposable
 
     /// <summary>
     /// One queue of packets to receive per opened filter; a receive blocks until a packet is
-    /// queued or the handle is shut down, as the driver's does.
+    /// queued or the handle's receiving is shut down (bit 1 of how), as the driver's does.
     /// </summary>
     sealed class FakeDriver
     {
         readonly ConcurrentDictionary<IntPtr, (string Filter, BlockingCollection<byte[]> Queue)> handles = new();
         readonly BlockingCollection<(byte[] Packet, uint Interface)> sent = new();
         int nextHandle;
+        int receiving;
+
+        public int Receiving => Volatile.Read(ref receiving);
 
         public WinDivert.Api Api => new(
             (filter, _, _, _) =>
@@ -91,7 +98,11 @@ public sealed class HotspotVpnNatTests : IDisposable
             },
             (IntPtr _, byte[] _, uint _, out uint read, byte[]? _) => throw new NotSupportedException(),
             (IntPtr _, byte[] _, uint _, out uint written, byte[]? _) => throw new NotSupportedException(),
-            (handle, _) => { handles[handle].Queue.CompleteAdding(); return 1; },
+            (handle, how) =>
+            {
+                if ((how & 1) != 0) handles[handle].Queue.CompleteAdding();
+                return 1;
+            },
             _ => 1,
             (_, _, _, _) => 1,
             (_, _, _) => 1,
@@ -108,7 +119,10 @@ public sealed class HotspotVpnNatTests : IDisposable
         int RecvEx(IntPtr handle, IntPtr packets, uint packetLength, out uint read, ulong flags, IntPtr addresses, ref uint addressLength, IntPtr overlapped)
         {
             read = 0;
-            if (!handles[handle].Queue.TryTake(out var packet, Timeout.Infinite))
+            Interlocked.Increment(ref receiving);
+            var taken = handles[handle].Queue.TryTake(out var packet, Timeout.Infinite);
+            Interlocked.Decrement(ref receiving);
+            if (!taken)
             {
                 return 0;
             }

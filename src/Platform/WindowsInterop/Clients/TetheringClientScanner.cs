@@ -46,9 +46,12 @@ namespace Platform.WindowsInterop.Clients
 
         public void Stop()
         {
-            // Disposing the timer does not wait for a scan already in flight, which may still
-            // update the tracker after the Clear below.
-            _timer?.Dispose();
+            // A scan already in flight is waited for, so it cannot update the tracker after the
+            // Clear below.
+            using (var scanDone = new ManualResetEvent(false))
+            {
+                if (_timer?.Dispose(scanDone) == true) scanDone.WaitOne();
+            }
             _timer = null;
             _tracker.Clear();
             // A throwing stop callback must not prevent the shared caches below from being

@@ -243,8 +243,7 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
         bool fiveGhzRequested = TryRequestFiveGigahertz(config);
         var result = ConfigureAndStart(config);
 
-        // Set before the result is checked. If both attempts fail, WifiBand still holds a value
-        // until Stop clears it.
+        // Set before the result is checked. If both attempts fail, it is cleared again below.
         _wifiBand = fiveGhzRequested ? "5 GHz" : "Automatic";
         if (result.Status != TetheringOperationStatus.Success && fiveGhzRequested)
         {
@@ -266,6 +265,7 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
         {
             string reason = DescribeTetheringFailure(result.Status);
             RecordNatDiagnostic($"hotspot start FAILED: StartTetheringAsync returned {result.Status}. {reason}");
+            _wifiBand = null;
             return new HotspotStartResult(false, reason);
         }
 

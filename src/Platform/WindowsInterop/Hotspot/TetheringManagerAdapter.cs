@@ -187,6 +187,8 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
         {
             var reason = DescribeTetheringFailure(result.Status);
             RecordNatDiagnostic($"hotspot start FAILED: StartTetheringAsync returned {result.Status}. {reason}");
+            // A hotspot that did not start has no band.
+            _wifiBand = null;
             _connectivityFallback.Stop();
             return new HotspotStartResult(false, reason);
         }

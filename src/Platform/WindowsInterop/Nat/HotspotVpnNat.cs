@@ -597,6 +597,7 @@ public sealed class HotspotVpnNat : IDisposable
         var clientAddress = source;
         var protocol = Ipv4Packet.Protocol(packet);
         var mapDestination = 0u;
+        var tunnelDns = 0u;
         var isDns = false;
 
         if (Ipv4Packet.TryGetDestinationPort(packet, length, out var destinationPort)
@@ -605,7 +606,7 @@ public sealed class HotspotVpnNat : IDisposable
             // Only UDP on port 53 is flagged as DNS for the table. TCP on port 53 is still
             // redirected but mapped as an ordinary TCP flow.
             isDns = protocol == Ipv4Packet.ProtocolUdp;
-            var tunnelDns = CurrentTunnelDns();
+            tunnelDns = CurrentTunnelDns();
 
             if (tunnelDns != 0 && tunnelDns != destination)
             {
@@ -638,12 +639,12 @@ public sealed class HotspotVpnNat : IDisposable
         Ipv4Packet.SetSourcePort(packet, length, tunnelPort);
         Ipv4Packet.ClampTcpMss(packet, length, maxSegmentSize);
 
-        // A second CurrentTunnelDns read can return a newer resolver than the one compared above.
-        // The mapping still records the client's original destination, so the reply still rewrites
+        // The resolver compared above is the one written, even if the cache has been refreshed
+        // since. The mapping records the client's original destination, so the reply rewrites
         // correctly.
         if (mapDestination != 0)
         {
-            Ipv4Packet.SetDestinationAddress(packet, CurrentTunnelDns());
+            Ipv4Packet.SetDestinationAddress(packet, tunnelDns);
             Interlocked.Increment(ref dnsRedirected);
         }
 

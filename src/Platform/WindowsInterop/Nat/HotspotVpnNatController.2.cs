@@ -388,9 +388,10 @@ public sealed class HotspotVpnNatController : IDisposable
             return false;
         }
 
+        HotspotVpnNat? built = null;
         try
         {
-            var built = new HotspotVpnNat(
+            built = new HotspotVpnNat(
                 hotspot.Value.Address,
                 HotspotPrefixLength,
                 upstream.Value.Address,
@@ -433,6 +434,8 @@ public sealed class HotspotVpnNatController : IDisposable
         }
         catch (Exception ex)
         {
+            // The half-built NAT is disposed, so a failed attempt leaves no handles behind.
+            built?.Dispose();
             log("NAT failed to start: " + ex.Message);
             return false;
         }

@@ -201,9 +201,10 @@ public sealed class HotspotVpnNatController : IDisposable
             return false;
         }
 
+        HotspotVpnNat? fresh = null;
         try
         {
-            var fresh = new HotspotVpnNat(
+            fresh = new HotspotVpnNat(
                 hotspot.Value.address, HotspotPrefixLength,
                 upstream.Value.address, upstream.Value.index, physical.Value.address, hotspot.Value.index, settings, log,
                 upstreamAdapterName);
@@ -233,7 +234,9 @@ public sealed class HotspotVpnNatController : IDisposable
         }
         catch (Exception ex)
         {
-            // nat stays null, so the next supervisor tick tries again.
+            // nat stays null, so the next supervisor tick tries again. The half-built NAT is
+            // disposed, so a failed attempt leaves none of its handles or workers behind.
+            fresh?.Dispose();
             log($"NAT failed to start: {ex.Message}");
             return false;
         }

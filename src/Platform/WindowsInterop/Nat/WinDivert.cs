@@ -509,13 +509,14 @@ public static class WinDivert
     }
 
     /// <summary>
-    /// Stops the handle without closing it; Dispose is still required.
+    /// Stops the handle without closing it; Dispose is still required. Both directions are shut
+    /// down (3), so a receive blocked waiting for packets returns.
     /// </summary>
     public void Shutdown()
     {
       if (handle != IntPtr.Zero)
       {
-        api.Shutdown(handle, 2);
+        api.Shutdown(handle, 3);
       }
     }
 

@@ -42,7 +42,8 @@ internal sealed class HotspotConnectivityFallback
 	public bool Start()
 		{
 		// NAT first, so the moment a device gets a lease it already has a working gateway. If the DHCP server
-		// then refuses, tear NAT back down rather than leave it running with nothing to serve.
+		// then refuses, stop its retrying and tear NAT back down rather than leave it running with nothing to
+		// serve, or leave a later bind handing out a gateway without NAT.
 		if (!this.winNat.EnsureStarted())
 			{
 			return false;
@@ -60,6 +61,7 @@ internal sealed class HotspotConnectivityFallback
 			return true;
 			}
 
+		this.dhcpServer.Stop();
 		this.winNat.Stop();
 		return false;
 		}

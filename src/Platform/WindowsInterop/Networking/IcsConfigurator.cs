@@ -297,12 +297,14 @@ namespace Platform.WindowsInterop.Networking
             try
             {
                 // The existing public share is kept only when the named adapter is itself a VPN
-                // adapter. A hint naming some other adapter therefore clears the current public
-                // share first. Any lookup failure also returns false, which means the share is
-                // cleared.
+                // adapter that already is the recorded public source: Windows allows one public
+                // share, so any other holder (such as the physical adapter) is cleared first. Any
+                // lookup failure also returns false, which means the share is cleared.
                 var adapter = NetworkInterface.GetAllNetworkInterfaces()
                     .FirstOrDefault(n => n.Name.Equals(adapterName, StringComparison.OrdinalIgnoreCase));
-                return adapter != null && IsVpnAdapter(adapter);
+                return adapter != null && IsVpnAdapter(adapter)
+                    && ReadPublicIndex() is int publicIndex
+                    && publicIndex == adapter.GetIPProperties().GetIPv4Properties()?.Index;
             }
             catch
             {

@@ -29,6 +29,8 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
     private DateTimeOffset? _connectedAt;
     private bool _disposed;
     private readonly List<string> _allowedIpRoutes = new();
+    // The read-back buffer's capacity: at least 8 peers of 10 allowed IPs, more when the profile has them.
+    private (int Peers, int AllowedIps) _readBackCapacity = (8, 10);
 
     /// <summary>
     /// Verify the wireguard-nt DLL is present next to the executable.
@@ -64,6 +66,8 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
             throw;
         }
         RecordFailure($"connect: parsed addresses=[{string.Join(", ", config.Addresses)}] peers={config.Peers.Length}");
+        _readBackCapacity = (Math.Max(8, config.Peers.Length),
+            Math.Max(10, config.Peers.Select(peer => peer.AllowedIPs.Length).DefaultIfEmpty().Max()));
 
         // Every failure path after this point must go through CloseAndClearAdapter, so _adapter
         // stays zero whenever no adapter is open.
@@ -110,11 +114,10 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
                 var gateway = GetDefaultGateway();
                 if (gateway is not null)
                 {
-                    AddSplitRoute(endpoint, gateway);
-                    // The host string is stored rather than the resolved IP, so Disconnect
-                    // resolves it again. If DNS gives a different answer then, the route that was
-                    // added is not the one deleted.
-                    _splitRouteHost = endpoint;
+                    // The resolved IP is stored rather than the host string, so Disconnect deletes
+                    // the route that was added even if DNS gives a different answer then.
+                    _splitRouteHost = ResolveHost(endpoint);
+                    AddSplitRoute(_splitRouteHost, gateway);
                 }
             }
         }
@@ -207,10 +210,10 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
             return new WireGuardStatus(TunnelConnectionState.Disconnected, _activeProfile.Id, null);
         }
 
-        // A fixed-size buffer is sized by WireGuardConfigBuffer for the given counts. sizeInOut
+        // The buffer is sized by WireGuardConfigBuffer for the connected profile's counts. sizeInOut
         // carries that size in, and a false return from GetConfiguration is reported as Unhealthy,
         // not Disconnected.
-        var (buf, bufSize) = WireGuardConfigBuffer.AllocGetBuffer(8, 10);
+        var (buf, bufSize) = WireGuardConfigBuffer.AllocGetBuffer(_readBackCapacity.Peers, _readBackCapacity.AllowedIps);
         try
         {
             uint sizeInOut = bufSize;

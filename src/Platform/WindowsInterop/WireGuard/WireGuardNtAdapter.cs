@@ -28,6 +28,8 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
     private WireGuardProfile? _activeProfile;
     private List<string> _allowedIpRoutes = [];
     private string? _splitRouteHost;
+    // The read-back buffer's capacity: at least 8 peers of 10 allowed IPs, more when the profile has them.
+    private (int Peers, int AllowedIps) _readBackCapacity = (8, 10);
     private DateTimeOffset? _connectedAt;
     private bool _disposed;
 
@@ -68,6 +70,8 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
         }
 
         RecordFailure($"connect: parsed addresses=[{string.Join(", ", config.Addresses)}] peers={config.Peers.Length}");
+        _readBackCapacity = (Math.Max(8, config.Peers.Length),
+            Math.Max(10, config.Peers.Select(peer => peer.AllowedIPs.Length).DefaultIfEmpty().Max()));
 
         _adapter = WireGuardNtBindings.CreateAdapter(AdapterName, "WireGuard", IntPtr.Zero);
         if (_adapter == IntPtr.Zero)
@@ -99,13 +103,14 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
         }
 
         // A split route pins the VPN endpoint to the physical gateway before the default route redirects traffic through the tunnel.
+        // The address it was added for is kept, so Disconnect deletes that route even if DNS answers differently then.
         if (config.Peers.Length > 0 && config.Peers[0].EndpointHost is { } endpointHost)
         {
             string? gateway = GetDefaultGateway();
             if (gateway is not null)
             {
-                AddSplitRoute(endpointHost, gateway);
-                _splitRouteHost = endpointHost;
+                _splitRouteHost = ResolveHost(endpointHost);
+                AddSplitRoute(_splitRouteHost, gateway);
             }
         }
 
@@ -242,7 +247,7 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
     // buffer; null on a failed read or a never-handshaken tunnel.
     private DateTimeOffset? ReadFirstHandshake()
     {
-        (nint buf, uint bufSize) = WireGuardConfigBuffer.AllocGetBuffer();
+        (nint buf, uint bufSize) = WireGuardConfigBuffer.AllocGetBuffer(_readBackCapacity.Peers, _readBackCapacity.AllowedIps);
         try
         {
             uint size = bufSize;
@@ -335,7 +340,7 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
         }
 
         // Health is judged by the age of the peer's latest handshake.
-        (nint buf, uint bufSize) = WireGuardConfigBuffer.AllocGetBuffer();
+        (nint buf, uint bufSize) = WireGuardConfigBuffer.AllocGetBuffer(_readBackCapacity.Peers, _readBackCapacity.AllowedIps);
         try
         {
             uint size = bufSize;
