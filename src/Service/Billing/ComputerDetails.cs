@@ -178,8 +178,8 @@ public static class ComputerDetails
     }
 
     /// <summary>
-    /// Phrases with spaces, such as "office computer", can never match, because spaces in the name
-    /// were turned into hyphens.
+    /// Phrases of several words are written with hyphens, such as "office-computer", because spaces
+    /// in the name are turned into hyphens.
     /// </summary>
     private static readonly string[] Desktop =
     [
@@ -189,7 +189,7 @@ public static class ComputerDetails
         "desktop", "thinkcentre", "optiplex", "ideacentre", "pavilion", "imac",
         "mac", "windows", "win", "macbook", "thinkpad", "latitude",
         // Nondescriptive names.
-        "personal", "workstation", "workpc", "office computer",
+        "personal", "workstation", "workpc", "office-computer",
     ];
 
     // Phrasing styles that actually show up in names people give machines: a proper model name
@@ -210,6 +210,6 @@ public static class ComputerDetails
 
     private static readonly string[] Console =
     [
-        "console", "playstation", "xbox", "switch", "steam deck", "ps5", "ps4",
+        "console", "playstation", "xbox", "switch", "steam-deck", "ps5", "ps4",
     ];
 }

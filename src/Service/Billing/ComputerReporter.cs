@@ -252,10 +252,12 @@ public sealed class ComputerReporter : IDisposable
                 queue.Enqueue(email, events);
             }
 
-            // A new session token clears any wait caused by a refusal tied to the old token.
+            // A new session token clears any wait caused by a refusal tied to the old token, once:
+            // the refusal no longer applies, so later waits (busy, unsupported) hold.
             if (refusedToken != null && refusedToken != session.Token)
             {
                 nextAttempt = DateTimeOffset.MinValue;
+                refusedToken = null;
             }
 
             // A plan check lifts only a not_active pause, and the flag is consumed either way.

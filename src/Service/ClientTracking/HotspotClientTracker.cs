@@ -83,9 +83,9 @@ namespace Service.ClientTracking
                     }
 
                     // A gap restarts the rate rather than averaging the
-                    // transfer over the time the device was away.
-                    if (samples.TryGetValue(key, out var sample))
-                        sample.Seeded = false;
+                    // transfer over the time the device was away: its
+                    // next scan only seeds a fresh sample.
+                    samples.Remove(key);
 
                     clients[key] = client with
                     {

@@ -83,6 +83,35 @@ public sealed class RuntimeCoordinatorTests : IDisposable
     }
 
     [Fact]
+    public void A_dropped_tunnel_is_given_the_restart_grace_before_sharing_is_shut_down()
+    {
+        var coordinator = rig.Start();
+        coordinator.ConnectWireGuard(coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig).Id);
+        coordinator.StartHotspot("Cafe", "password123");
+
+        rig.WireGuard.Status = rig.WireGuard.Status with { ConnectionState = TunnelConnectionState.Disconnected };
+        Assert.Equal(HotspotOperationalState.On, coordinator.ReEvaluatePath().HotspotState);
+        rig.Now += TimeSpan.FromSeconds(46);
+        Assert.Equal(HotspotOperationalState.Off, coordinator.ReEvaluatePath().HotspotState);
+    }
+
+    [Fact]
+    public void A_suspended_hotspot_turned_off_outside_the_app_stays_off_when_the_path_recovers()
+    {
+        var coordinator = rig.Start();
+        coordinator.ConnectWireGuard(coordinator.ImportProfile("home", CoordinatorRig.WireGuardConfig).Id);
+        coordinator.StartHotspot("Cafe", "password123");
+        var connected = rig.WireGuard.Status;
+
+        rig.WireGuard.Status = connected with { ConnectionState = TunnelConnectionState.Unhealthy };
+        coordinator.ReEvaluatePath();
+        rig.Hotspot.State = HotspotOperationalState.Off;
+        rig.WireGuard.Status = connected;
+
+        Assert.Equal(HotspotOperationalState.Off, coordinator.ReEvaluatePath().HotspotState);
+    }
+
+    [Fact]
     public async Task An_entitlement_that_turns_blocked_stops_everything_and_refuses_every_start()
     {
         var coordinator = rig.Start();

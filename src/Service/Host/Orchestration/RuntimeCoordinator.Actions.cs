@@ -27,11 +27,12 @@ public sealed partial class RuntimeCoordinator
         string? autoStopReason = null;
         var currentHotspotState = _hotspotAdapter.GetState();
 
-        // The hotspot went down outside this app.
+        // The hotspot went down outside this app. A suspended share has nothing left to resume.
         if (currentHotspotState == HotspotOperationalState.Off
             && snapshot.HotspotState is HotspotOperationalState.On or HotspotOperationalState.Starting)
         {
             _clientScanner.Stop();
+            _restoreOnLaunchIntent = false;
             _hotspotConnectedSince = null;
             snapshot = snapshot with { HotspotState = HotspotOperationalState.Off };
             _diagnosticLog.Record("ForwardingPolicy", "Hotspot turned off automatically — the hotspot adapter is no longer running. Check the Hotspot tab for details, then restart manually.");

@@ -113,13 +113,13 @@ public sealed partial class RuntimeCoordinator
                     ActiveProfileId: not null,
                     ConnectedAt: not null
                 } =>
-                (MessageResources.OpenVpnRestartGraceReason, TimeSpan.Zero),
+                (MessageResources.OpenVpnRestartGraceReason, TunnelRestartGracePeriod),
             ShareMode.WireGuard when snapshot.WireGuard is
                 {
                     ConnectionState: TunnelConnectionState.Disconnected,
                     ActiveProfileId: not null
                 } =>
-                (MessageResources.WireGuardRestartGraceReason, TimeSpan.Zero),
+                (MessageResources.WireGuardRestartGraceReason, TunnelRestartGracePeriod),
             ShareMode.External when snapshot.External is
                 {
                     ConnectionState: not TunnelConnectionState.Disconnected,

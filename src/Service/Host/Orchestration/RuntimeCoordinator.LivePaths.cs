@@ -317,8 +317,8 @@ public sealed partial class RuntimeCoordinator
             snapshot.SelectedUpstream,
             snapshot.ShareMode,
             status,
-            null,
-            null) };
+            snapshot.OpenVpn,
+            snapshot.External) };
 
         return ApplyProtectionPolicy(
             updated,
@@ -426,7 +426,7 @@ public sealed partial class RuntimeCoordinator
             snapshot.ShareMode,
             snapshot.WireGuard,
             status,
-            null) };
+            snapshot.External) };
 
         return ApplyProtectionPolicy(
             updated,

@@ -57,13 +57,17 @@ public sealed class RecoveryCoordinator : IDisposable
     private void OnChanged(object? _, EventArgs args)
     {
         // Read without the lock so late notifications after Dispose return cheaply; the lock still
-        // guards the timer swap.
+        // guards the timer swap, and the check is made again under it.
         if (!_started)
         {
             return;
         }
         lock (_lock)
         {
+            if (!_started)
+            {
+                return;
+            }
             // Each notification cancels the pending timer and starts a new one, so the callback
             // runs only after the debounce interval passes without another notification.
             _timer?.Dispose();

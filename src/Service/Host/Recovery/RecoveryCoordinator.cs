@@ -81,6 +81,8 @@ public sealed class RecoveryCoordinator : IDisposable
         if (!_subscribed) return;
         lock (_gate)
         {
+            // Checked again under the lock, so an event that raced Dispose starts no timer.
+            if (!_subscribed) return;
             // Every event restarts the wait; only after _debounce of silence do
             // we treat the change as settled.
             _timer?.Dispose();

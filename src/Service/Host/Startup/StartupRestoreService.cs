@@ -33,9 +33,14 @@ public sealed class StartupRestoreService
         }
         catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException or ArgumentException)
         {
-            // The bad file is renamed, so the next load finds nothing instead of failing again; an
-            // older .corrupt file is overwritten.
-            QuarantineCorruptState();
+            // A bad file is renamed, so the next load finds nothing instead of failing again; an
+            // older .corrupt file is overwritten. A file that could not be read is left for the
+            // next load, since its contents may be fine.
+            if (exception is not (IOException or UnauthorizedAccessException))
+            {
+                QuarantineCorruptState();
+            }
+
             return null;
         }
     }
