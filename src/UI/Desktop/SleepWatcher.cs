@@ -97,8 +97,9 @@ public sealed class SleepWatcher : IDisposable
             }
 
             // One wake, one report: a second signal for the same wake, arriving within the
-            // same-wake window with no suspend seen since, changes nothing.
-            if (!suspendSeen && TimeSpan.FromMilliseconds(now - lastWake) < SameWake)
+            // same-wake window with no suspend seen since, changes nothing. Compared in
+            // milliseconds, since the gap from lastWake's starting value is beyond TimeSpan's range.
+            if (!suspendSeen && now - lastWake < (long)SameWake.TotalMilliseconds)
             {
                 return false;
             }

@@ -831,7 +831,8 @@ public sealed partial class OnboardingViewModel : INotifyPropertyChanged
     /// </summary>
     public Task ResendCodeAsync() => RunAsync(async () =>
     {
-        if (!CanResendCode)
+        // Only the cooldown is checked: in here IsIdle is already false, so CanResendCode is too.
+        if (codeSentAt is not null && DateTimeOffset.UtcNow - codeSentAt < ResendCooldown)
         {
             return;
         }
