@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using SIPoints = System.Windows.Media.PointCollection;
 
 namespace UI.Desktop.Controls;
 
@@ -15,20 +14,20 @@ public sealed class Sparkline : FrameworkElement
     private const double SourceWidth = 104;
     private const double SourceHeight = 26;
 
-    public static readonly DependencyProperty DownProperty = Register(nameof(Down), typeof(SIPoints));
-    public static readonly DependencyProperty UpProperty = Register(nameof(Up), typeof(SIPoints));
+    public static readonly DependencyProperty DownProperty = Register(nameof(Down), typeof(PointCollection));
+    public static readonly DependencyProperty UpProperty = Register(nameof(Up), typeof(PointCollection));
     public static readonly DependencyProperty DownBrushProperty = Register(nameof(DownBrush), typeof(Brush));
     public static readonly DependencyProperty UpBrushProperty = Register(nameof(UpBrush), typeof(Brush));
 
-    public SIPoints? Down
+    public PointCollection? Down
     {
-        get => (SIPoints?)GetValue(DownProperty);
+        get => (PointCollection?)GetValue(DownProperty);
         set => SetValue(DownProperty, value);
     }
 
-    public SIPoints? Up
+    public PointCollection? Up
     {
-        get => (SIPoints?)GetValue(UpProperty);
+        get => (PointCollection?)GetValue(UpProperty);
         set => SetValue(UpProperty, value);
     }
 
@@ -54,7 +53,7 @@ public sealed class Sparkline : FrameworkElement
         Draw(context, Down, DownBrush);
     }
 
-    private void Draw(DrawingContext context, SIPoints? points, Brush? brush)
+    private void Draw(DrawingContext context, PointCollection? points, Brush? brush)
     {
         // At least two points, a brush and a non-zero size are needed; otherwise the series is
         // skipped.
