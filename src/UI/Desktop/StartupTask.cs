@@ -124,8 +124,8 @@ public static class StartupTask
 
             // Both pipes are drained asynchronously before the wait, so a full pipe buffer can't
             // stall schtasks until the timeout.
-            var stdout = process.StandardError.ReadToEndAsync();
-            var stderr = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            var stdout = process.StandardOutput.ReadToEndAsync();
             // After ten seconds a hung schtasks is killed and reported as -1, the same as a
             // failure to start.
             if (!process.WaitForExit(10000))
@@ -134,7 +134,7 @@ public static class StartupTask
                 return -1;
             }
 
-            output = (stdout.Result + stderr.Result).Trim();
+            output = (stderr.Result + stdout.Result).Trim();
             return process.ExitCode;
         }
         catch (System.ComponentModel.Win32Exception)
