@@ -45,7 +45,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     private string? busyMessage;
     private string activePage = "Home";
     private bool firstShareNoted;
-    private PausedSession? pausedForSleep;
+    private PausedSession? pendingPause;
     private PauseCause pauseCause;
     private bool internetHeld;
     private long hotspotSeenOnAt;
@@ -1493,7 +1493,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
 
     /// <remarks>
     /// Raised on its own rather than through <see cref="SnapshotDependentProperties"/>:
-    /// these ride on <see cref="pausedForSleep"/>, not on the snapshot.
+    /// these ride on <see cref="pendingPause"/>, not on the snapshot.
     /// </remarks>
     private void NotifyResumePrompt()
     {
@@ -1506,7 +1506,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     /// <summary>
     /// The session recorded by the last pause, if it has not been cleared.
     /// </summary>
-    public PausedSession? PendingPause => pausedForSleep;
+    public PausedSession? PendingPause => pendingPause;
 
     /// <summary>
     /// Whether this PC's internet is currently held closed until a VPN is
@@ -1528,7 +1528,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     }
 
     /// <summary>Whether the pause took down a WireGuard or OpenVPN tunnel of this app's own.</summary>
-    private bool PausedOwnVpn => pausedForSleep is { Vpn: PausedVpn.WireGuard or PausedVpn.OpenVpn };
+    private bool PausedOwnVpn => pendingPause is { Vpn: PausedVpn.WireGuard or PausedVpn.OpenVpn };
 
     public string ResumePromptTitle => PausedOwnVpn
         ? "Couldn't reconnect your VPN"
@@ -1542,7 +1542,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
                 ? "this PC moved to a different network"
                 : "this PC woke from sleep";
 
-            return pausedForSleep switch
+            return pendingPause switch
             {
                 { Vpn: PausedVpn.WireGuard or PausedVpn.OpenVpn } pause =>
                     $"TetherNode tried to reconnect {(pause.Vpn == PausedVpn.WireGuard ? "WireGuard" : "OpenVPN")} after {after}, but it didn't connect."
@@ -1564,16 +1564,16 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
         get
         {
             // With nothing recorded, the label falls back to "Reconnect VPN".
-            if (pausedForSleep is null)
+            if (pendingPause is null)
             {
                 return "Reconnect VPN";
             }
 
-            return pausedForSleep.Vpn switch
+            return pendingPause.Vpn switch
             {
                 PausedVpn.External => "Resume sharing",
                 PausedVpn.None => "Resume hotspot",
-                _ => pausedForSleep.HotspotWasOn ? "Reconnect VPN and hotspot" : "Reconnect VPN",
+                _ => pendingPause.HotspotWasOn ? "Reconnect VPN and hotspot" : "Reconnect VPN",
             };
         }
     }
@@ -1617,7 +1617,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
         // such as a network change right after waking, keeps the first record. It does not capture
         // a state that the first pause has already taken down. The stopping below still runs each
         // time.
-        if (pausedForSleep is null)
+        if (pendingPause is null)
         {
             PausedSession? capture = PausedSession.Capture(Snapshot);
             if (capture is null)
@@ -1636,7 +1636,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
                 capture = capture with { HotspotWasOn = true };
             }
 
-            pausedForSleep = capture;
+            pendingPause = capture;
             pauseCause = cause;
             RecordPause($"paused ({cause}): VPN={capture.Vpn}, hotspot was {(capture.HotspotWasOn ? "on" : "off")}");
         }
@@ -1714,7 +1714,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     /// </summary>
     public void ShowReconnectPrompt()
     {
-        if (pausedForSleep is null)
+        if (pendingPause is null)
         {
             return;
         }
@@ -1737,7 +1737,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     public void ClearPause(string why)
     {
         // Nothing recorded and nothing held means nothing to forget.
-        if (pausedForSleep is null && !internetHeld)
+        if (pendingPause is null && !internetHeld)
         {
             // Returns without a log line.
             return;
@@ -1747,7 +1747,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
 
         // Cleared before IsResumeOffered is set, because that setter raises the prompt texts,
         // which read the pause.
-        pausedForSleep = null;
+        pendingPause = null;
         IsResumeOffered = false;
         SetInternetHeld(false);
     }
