@@ -206,7 +206,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
             return IsAnyVpnConnected
                 ? IsHotspotOn
                     ? Snapshot.ProtectionState == ProtectionState.Ready
-                        ? $"{DeviceSentence} through {ShareModeText}. If the VPN drops, their traffic stops."
+                        ? $"{DeviceCountSentence} through {ShareModeText}. If the VPN drops, their traffic stops."
                         : Snapshot.LastErrorSummary ?? "Verifying the path before any device traffic is forwarded."
                     : IsExternalVpnDown
                         ? Snapshot.External.LastError ?? "Your VPN app's connection is down."
@@ -216,8 +216,6 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
                     : "Connect a VPN, then turn on the hotspot to share it.";
         }
     }
-
-    private string DeviceSentence => DeviceCountSentence;
 
     /// <summary>
     /// Whether a WireGuard or OpenVPN tunnel is up or coming up.
