@@ -59,7 +59,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
         Settings = new SettingsViewModel(coordinator);
         // CurrentDispatcher is the calling thread's dispatcher, so this view model has to be
         // constructed on the UI thread.
-        Speed = new TunnelSpeedViewModel(System.Windows.Threading.Dispatcher.CurrentDispatcher);
+        Speed = new TunnelSpeedViewModel(Dispatcher.CurrentDispatcher);
         (string ssid, string password) = coordinator.GetHotspotConfiguration();
         hotspotSsid = ssid;
         hotspotPassword = password;
@@ -82,7 +82,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
             snapshot = value;
             // Remember when the hotspot was last seen up, so a pause that arrives
             // just after it dropped still counts it as on.
-            if (Service.Host.Recovery.PausedSession.IsHotspotUp(value.HotspotState))
+            if (PausedSession.IsHotspotUp(value.HotspotState))
             {
                 // TickCount64 is monotonic milliseconds, so a wall-clock change between here and a
                 // pause cannot shift the sixty-second window.
