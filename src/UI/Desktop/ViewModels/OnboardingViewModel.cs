@@ -1409,7 +1409,7 @@ public sealed partial class OnboardingViewModel : INotifyPropertyChanged
     {
         // Set only by a successful removal. It stays false when the removal failed or when
         // RunAsync dropped the call because another action was running.
-        var removedOthers = false;
+        var removed = false;
 
         await RunAsync(async () =>
         {
@@ -1420,7 +1420,7 @@ public sealed partial class OnboardingViewModel : INotifyPropertyChanged
                 return;
             }
 
-            removedOthers = true;
+            removed = true;
             devicesLoaded = false;
 
             // Removing the computer this runs on ends its session here too.
@@ -1433,7 +1433,7 @@ public sealed partial class OnboardingViewModel : INotifyPropertyChanged
         }, showsInOverlay: false, busyText: "Working…");
 
         // After removing another computer the list is loaded again; removing this one signed it out instead.
-        if (removedOthers && !device.IsCurrent)
+        if (removed && !device.IsCurrent)
         {
             // Runs after RunAsync has returned and cleared isWorking. Called inside the delegate,
             // EnsureDevicesLoadedAsync would see isWorking and load nothing.
