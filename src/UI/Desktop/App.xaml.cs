@@ -73,7 +73,7 @@ public partial class App : Application
         }
 
         // Starts hidden only when both the --startup flag and the tray preference hold.
-        var window = new MainWindow { StartInTray = e.Args.Contains("--startup") && Preferences.Current.KeepRunningInTray };
+        var window = new MainWindow { StartInTray = e.Args.Contains(StartupTask.StartupArgument) && Preferences.Current.KeepRunningInTray };
         window.Show();
 
         // The second launch signals this event; every signal brings the window back. The loop
