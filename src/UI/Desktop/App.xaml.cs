@@ -121,14 +121,14 @@ public sealed class EventPartConverter : IValueConverter
         // after. "12:03:45 NAT active" splits into "12:03:45" and "NAT active".
         var hasTime = text.Length > 9 && text[2] == ':' && text[5] == ':' && text[8] == ' ';
         var time = hasTime ? text[..8] : string.Empty;
-        var alert = hasTime ? text[9..] : text;
+        var message = hasTime ? text[9..] : text;
 
         return parameter switch
         {
             "Time" => time,
             // Classified by English keywords only.
-            "Tone" => AlertWords.Any(w => alert.Contains(w, StringComparison.OrdinalIgnoreCase)) ? "Alert" : "Normal",
-            _ => alert
+            "Tone" => AlertWords.Any(w => message.Contains(w, StringComparison.OrdinalIgnoreCase)) ? "Alert" : "Normal",
+            _ => message
         };
     }
 
