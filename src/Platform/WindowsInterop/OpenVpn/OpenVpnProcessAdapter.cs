@@ -119,7 +119,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
                     // OpenVPN never started connecting, so the attempt failed before the server
                     // was ever reached. A fresh process often connects cleanly; retry once before
                     // admitting defeat.
-                    OpenVpnProcessAdapter.Record("OpenVPN never began connecting; retrying once");
+                    Record("OpenVPN never began connecting; retrying once");
                     Teardown();
                     // Clears startedConnecting and currentState so the second launch is judged on
                     // its own messages; the null state also makes the first new STATE restamp
@@ -176,7 +176,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
                 break;
             }
 
-            OpenVpnProcessAdapter.Record("OpenVPN has not acted on 'hold release'; sending it again");
+            Record("OpenVPN has not acted on 'hold release'; sending it again");
             management?.Send("hold release");
         }
 
@@ -203,7 +203,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
             var inState = TimeSpan.FromMilliseconds(Environment.TickCount64 - Volatile.Read(ref stateEnteredAt));
             if (singleServer && ServerIsSilent(currentState, inState))
             {
-                OpenVpnProcessAdapter.Record(
+                Record(
                     $"no answer from the VPN server after {inState.TotalSeconds:0} s in state '{currentState}'; giving up");
                 lastError = NoAnswerReason;
                 // Returns "settled" rather than timed out, so Launch reports NoAnswerReason
@@ -278,7 +278,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
         // create, so their addresses can be ruled out when the new adapter is worked out.
         var adaptersBefore = SnapshotOpenVpnAdapters();
 
-        OpenVpnProcessAdapter.Record($"launching {executablePath} with management port {port}, driver={driver ?? "config default"}");
+        Record($"launching {executablePath} with management port {port}, driver={driver ?? "config default"}");
 
         var startInfo = new ProcessStartInfo(executablePath)
         {
@@ -294,16 +294,16 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
         process = Process.Start(startInfo) ?? throw new InvalidOperationException("Process.Start returned no process.");
         // If the job cannot be created or assigned, the launch still goes ahead; that is only
         // logged.
-        job = ChildProcessJob.TryCreate(OpenVpnProcessAdapter.Record);
+        job = ChildProcessJob.TryCreate(Record);
         if (job is null || !job.TryAssign(process))
         {
-            OpenVpnProcessAdapter.Record("openvpn.exe is NOT tied to this process; if TetherNode is killed the tunnel will stay up unattended");
+            Record("openvpn.exe is NOT tied to this process; if TetherNode is killed the tunnel will stay up unattended");
         }
         // Created before the handlers are attached at the lines below, so any early message can
         // Set it.
         connectedSignal = new ManualResetEventSlim(false);
 
-        management = new OpenVpnManagementClient(managementPassword, OpenVpnProcessAdapter.Record);
+        management = new OpenVpnManagementClient(managementPassword, Record);
         management.MessageReceived += OnManagementMessage;
         management.Closed += OnManagementClosed;
 
@@ -337,7 +337,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
             // a profile pointed at no known server used to arrive here as "timed out after 75s"
             // with nothing left to explain it.
             var reason = lastError
-                      ?? (startedConnecting ? null : OpenVpnProcessAdapter.NeverStartedReason)
+                      ?? (startedConnecting ? null : NeverStartedReason)
                       ?? ReadLogTail(logFile)
                       ?? (settled
                             ? $"OpenVPN stopped in state '{currentState ?? "unknown"}'"
@@ -362,7 +362,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
         assignedAddress ??= FindAdapterAddress(adapterName);
         connectedAt = DateTimeOffset.UtcNow;
 
-        OpenVpnProcessAdapter.Record($"connected: adapter='{adapterName}' address={assignedAddress}");
+        Record($"connected: adapter='{adapterName}' address={assignedAddress}");
 
         return new OpenVpnStatus(TunnelConnectionState.Connected, profile.Id, adapterName, assignedAddress, connectedAt, true, null);
     }
@@ -383,7 +383,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
         // Computed before startedConnecting is updated below, so a hold only counts as a restart
         // when connecting had already begun before this message; the first STATE or password line
         // cannot turn its own hold into a restart.
-        var fresh = OpenVpnProcessAdapter.IsRestartHold(message, startedConnecting);
+        var fresh = IsRestartHold(message, startedConnecting);
 
         if (message.Kind is OpenVpnManagementMessageKind.State or OpenVpnManagementMessageKind.PasswordNeeded)
         {
@@ -392,7 +392,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
 
         if (fresh)
         {
-            OpenVpnProcessAdapter.Record(
+            Record(
                 $"OpenVPN restarted and is holding ({message.Detail}); releasing it so it reconnects");
             management?.Send("hold release");
             // A restart hold changes no state and no error; it only releases OpenVPN again.
@@ -596,7 +596,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
                 var exitWait = signalled ? (int)ShutdownTimeout.TotalMilliseconds : 1000;
                 if (!process.WaitForExit(exitWait))
                 {
-                    OpenVpnProcessAdapter.Record("OpenVPN did not exit after SIGTERM; killing it");
+                    Record("OpenVPN did not exit after SIGTERM; killing it");
                     process.Kill(entireProcessTree: true);
                     process.WaitForExit(3000);
                 }
@@ -666,7 +666,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
     private OpenVpnStatus Failed(OpenVpnProfile profile, string reason)
     {
         lastError = reason;
-        OpenVpnProcessAdapter.Record("connect failed: " + reason);
+        Record("connect failed: " + reason);
         return new OpenVpnStatus(TunnelConnectionState.Unhealthy, profile.Id, null, null, null, false, reason);
     }
 
@@ -757,7 +757,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
         {
             foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (!OpenVpnProcessAdapter.IsOpenVpnAdapter(adapter))
+                if (!IsOpenVpnAdapter(adapter))
                 {
                     continue;
                 }
@@ -765,7 +765,7 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
                 // Only the first IPv4 address is recorded. An adapter that is not Up is recorded
                 // with null.
                 snapshot[adapter.Name] = adapter.OperationalStatus == OperationalStatus.Up
-                    ? adapter.GetIPProperties().UnicastAddresses.FirstOrDefault(OpenVpnProcessAdapter.IsIpv4)?.Address.ToString()
+                    ? adapter.GetIPProperties().UnicastAddresses.FirstOrDefault(IsIpv4)?.Address.ToString()
                     : null;
             }
         }
