@@ -359,12 +359,12 @@ public sealed class HotspotVpnNat : IDisposable
         hotspotInjectionAddress = WinDivertAddress.Injection(hotspotInterfaceIndex);
 
         // Injection-only handle: a false filter, so it never captures anything itself.
-        injector = WinDivert.Open("false", layer: 1, priority: 0, flags: 8);
+        injector = WinDivert.Open("false", layer: WinDivertAddress.LayerNetworkForward, priority: 0, flags: WinDivertAddress.FlagSendOnly);
 
-        outboundHandle = WinDivert.Open(outboundFilter, layer: 1, priority: priority);
+        outboundHandle = WinDivert.Open(outboundFilter, layer: WinDivertAddress.LayerNetworkForward, priority: priority);
         // Outbound is diverted at layer 1 and inbound at layer 0, matching where each direction is
         // captured. The injector sends both directions with per-packet injection addresses.
-        inboundHandle = WinDivert.Open(inboundFilter, layer: 0, priority: priority);
+        inboundHandle = WinDivert.Open(inboundFilter, layer: WinDivertAddress.LayerNetwork, priority: priority);
 
         // Raise the queue limits before traffic flows, so a burst does not overflow the queue while
         // the loop is still handling the last batch.
@@ -373,7 +373,7 @@ public sealed class HotspotVpnNat : IDisposable
 
         try
         {
-            blockerHandle = WinDivert.Open(blockerFilter, layer: 1, priority: priority);
+            blockerHandle = WinDivert.Open(blockerFilter, layer: WinDivertAddress.LayerNetworkForward, priority: priority);
         }
         catch (Exception ex)
         {
@@ -389,7 +389,7 @@ public sealed class HotspotVpnNat : IDisposable
 
         try
         {
-            dnsHandle = WinDivert.Open(dnsFilter, layer: 0, priority: priority);
+            dnsHandle = WinDivert.Open(dnsFilter, layer: WinDivertAddress.LayerNetwork, priority: priority);
         }
         catch (Exception ex)
         {
@@ -403,7 +403,7 @@ public sealed class HotspotVpnNat : IDisposable
         // back to IPv4.
         try
         {
-            ipv6BlockerHandle = WinDivert.Open("ipv6", layer: 1, priority: priority);
+            ipv6BlockerHandle = WinDivert.Open("ipv6", layer: WinDivertAddress.LayerNetworkForward, priority: priority);
         }
         catch (Exception ex)
         {
