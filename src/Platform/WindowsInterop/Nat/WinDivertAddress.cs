@@ -57,7 +57,7 @@ public static class WinDivertAddress
     var flags =
       (UInt32)layer | 0x0002_0000;
     // BitConverter writes host byte order, which is little-endian on Windows.
-    System.BitConverter.TryWriteBytes(address.AsSpan(8, 4), flags);
+    System.BitConverter.TryWriteBytes(address.AsSpan(OffsetFlags, 4), flags);
 
     System.BitConverter.TryWriteBytes(
       address.AsSpan(OffsetInterfaceIndex, 4), interfaceIndex);
@@ -76,12 +76,12 @@ public static class WinDivertAddress
   public static Int32 LayerOf(ReadOnlySpan<Byte> address)
   {
     // The low 8 bits of the flags word carry the layer, matching how Injection writes it.
-    return (Int32)System.BitConverter.ToUInt32(address.Slice(8, 4)) & 0xFF;
+    return (Int32)System.BitConverter.ToUInt32(address.Slice(OffsetFlags, 4)) & 0xFF;
   }
 
   public static Boolean IsOutbound(ReadOnlySpan<Byte> address)
   {
-    var flags = System.BitConverter.ToUInt32(address.Slice(8, 4));
+    var flags = System.BitConverter.ToUInt32(address.Slice(OffsetFlags, 4));
     return ((flags >> BitOutbound) & 1) == 1;
   }
 
@@ -91,9 +91,9 @@ public static class WinDivertAddress
   public static void ClearChecksumFlags(Span<Byte> address)
   {
     // Other flag bits, the layer included, are preserved. The span must hold at least 12 bytes.
-    var flags = System.BitConverter.ToUInt32(address.Slice(8, 4));
+    var flags = System.BitConverter.ToUInt32(address.Slice(OffsetFlags, 4));
     flags &=
       ~((1u << BitIpChecksum) | (1u << BitTcpChecksum) | (1u << BitUdpChecksum));
-    System.BitConverter.TryWriteBytes(address.Slice(8, 4), flags);
+    System.BitConverter.TryWriteBytes(address.Slice(OffsetFlags, 4), flags);
   }
 }
