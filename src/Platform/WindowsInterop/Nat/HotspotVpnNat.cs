@@ -34,7 +34,7 @@ public sealed class HotspotVpnNat : IDisposable
     private readonly ushort mssFallback;
     private readonly ushort mssMin;
     private readonly ushort mssMax;
-    private const int BatchSize = 255;
+    private const int BatchSize = WinDivert.MaxBatch;
     private readonly uint hotspotNetwork;
     private readonly uint hotspotMask;
     private readonly uint hotspotGatewayAddress;

@@ -17,7 +17,7 @@ public sealed class HostLeakGuard : IHostLeakGuard, IDisposable
 {
     private const short Priority = 900;
 
-    private const int BatchSize = 255;
+    private const int BatchSize = WinDivert.MaxBatch;
     private const int DnsPort = 53;
 
     // Short: a live off-tunnel resolver answers within one RTT, and anything slower
