@@ -48,7 +48,7 @@ internal sealed class IcsDhcpReplyBlocker : IDisposable
         if (length < udpOffset + 240)
             return false;
 
-        var options = DhcpIdentity.ReadOption(packet.AsSpan(udpOffset, length - udpOffset).ToArray(), 224);
+        var options = DhcpIdentity.ReadOption(packet.AsSpan(udpOffset, length - udpOffset).ToArray(), HotspotFallbackDhcpServer.MarkerOption);
         return options is not null && options.AsSpan().SequenceEqual(HotspotFallbackDhcpServer.Marker);
     }
 
@@ -84,7 +84,7 @@ internal sealed class IcsDhcpReplyBlocker : IDisposable
             // length is read or cleared.
             if (o + 2 + len > length)
                 break;
-            if (code == 224)
+            if (code == HotspotFallbackDhcpServer.MarkerOption)
             {
                 // Zeroing the code, length and data turns every byte into pad. The packet keeps
                 // its size and the later options keep their offsets. Only the first marker is
@@ -131,7 +131,7 @@ internal sealed class IcsDhcpReplyBlocker : IDisposable
     private void Run(DivertHandle source)
     {
         var buffer = new byte[1600];
-        var address = new byte[128];
+        var address = new byte[WinDivertAddress.Bytes];
         var reported = false;
 
         try
