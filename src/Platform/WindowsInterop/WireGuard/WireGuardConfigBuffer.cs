@@ -45,13 +45,13 @@ internal static class WireGuardConfigBuffer
         var buf = new byte[totalSize];
 
         // Interface flags: HasPrivateKey | ReplacePeers, plus HasListenPort when a port is set.
-        uint interfaceFlags = 10u;
+        var interfaceFlags = WireGuardInterfaceFlags.HasPrivateKey | WireGuardInterfaceFlags.ReplacePeers;
         if (config.ListenPort != 0)
         {
-            interfaceFlags |= 4u;
+            interfaceFlags |= WireGuardInterfaceFlags.HasListenPort;
         }
 
-        WriteUInt32(buf, 0, interfaceFlags);
+        WriteUInt32(buf, 0, (uint)interfaceFlags);
         WriteUInt16(buf, 4, config.ListenPort);
         Array.Copy(config.PrivateKeyBytes, 0, buf, 6, 32);
         WriteUInt32(buf, InterfacePeersCountOffset, (uint)config.Peers.Length);
@@ -60,23 +60,23 @@ internal static class WireGuardConfigBuffer
         foreach (WireGuardParsedPeer peer in config.Peers)
         {
             // Peer flags: HasPublicKey | ReplaceAllowedIPs, plus the optional fields present.
-            uint peerFlags = 33u;
+            var peerFlags = WireGuardPeerFlags.HasPublicKey | WireGuardPeerFlags.ReplaceAllowedIPs;
             if (peer.PresharedKeyBytes.Any(b => b != 0))
             {
-                peerFlags |= 2u;
+                peerFlags |= WireGuardPeerFlags.HasPresharedKey;
             }
 
             if (peer.PersistentKeepalive > 0)
             {
-                peerFlags |= 4u;
+                peerFlags |= WireGuardPeerFlags.HasPersistentKeepalive;
             }
 
             if (peer.EndpointHost != null)
             {
-                peerFlags |= 8u;
+                peerFlags |= WireGuardPeerFlags.HasEndpoint;
             }
 
-            WriteUInt32(buf, offset, peerFlags);
+            WriteUInt32(buf, offset, (uint)peerFlags);
             Array.Copy(peer.PublicKeyBytes, 0, buf, offset + PeerPublicKeyOffset, 32);
             Array.Copy(peer.PresharedKeyBytes, 0, buf, offset + PeerPresharedKeyOffset, 32);
             WriteUInt16(buf, offset + PeerKeepaliveOffset, peer.PersistentKeepalive);
