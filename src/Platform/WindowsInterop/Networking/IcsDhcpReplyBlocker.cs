@@ -62,37 +62,37 @@ internal sealed class IcsDhcpReplyBlocker : IDisposable
         if (length < 20 || length > packet.Length || (packet[0] >> 4) != 4)
             return false;
 
-        // This is the same offset as in IsOurReply, plus the 240 fixed bytes, so o starts on the
+        // This is the same offset as in IsOurReply, plus the 240 fixed bytes, so offset starts on the
         // first option. With IHL 5: 28 + 240 = 268.
-        var o = (packet[0] & 0x0F) * 4 + 8 + 240;
-        while (o < length)
+        var offset = (packet[0] & 0x0F) * 4 + 8 + 240;
+        while (offset < length)
         {
-            var code = packet[o];
+            var code = packet[offset];
             if (code == 255)
                 break;
             // Option 0 is a pad. It is a single byte with no length field.
             if (code == 0)
             {
-                o++;
+                offset++;
                 continue;
             }
             // The length byte must lie inside the captured bytes, or the walk stops.
-            if (o + 1 >= length)
+            if (offset + 1 >= length)
                 break;
-            var len = packet[o + 1];
+            var len = packet[offset + 1];
             // An option that would run past the captured length ends the walk, so nothing beyond
             // length is read or cleared.
-            if (o + 2 + len > length)
+            if (offset + 2 + len > length)
                 break;
             if (code == HotspotFallbackDhcpServer.MarkerOption)
             {
                 // Zeroing the code, length and data turns every byte into pad. The packet keeps
                 // its size and the later options keep their offsets. Only the first marker is
                 // cleared.
-                Array.Clear(packet, o, 2 + len);
+                Array.Clear(packet, offset, 2 + len);
                 return true;
             }
-            o += 2 + len;
+            offset += 2 + len;
         }
         return false;
     }
@@ -217,11 +217,11 @@ internal sealed class IcsDhcpReplyBlocker : IDisposable
         Release(source);
         worker = null;
 
-        var n = Interlocked.Read(ref dropped);
-        var f = Interlocked.Read(ref sendFailed);
-        if (n > 0 || f > 0)
-            log($"DHCP reply filter stopped: dropped {n} reply(s) from Windows' own DHCP" +
-                (f > 0 ? $", {f} of ours could not be re-sent" : string.Empty));
+        var droppedReplies = Interlocked.Read(ref dropped);
+        var failedSends = Interlocked.Read(ref sendFailed);
+        if (droppedReplies > 0 || failedSends > 0)
+            log($"DHCP reply filter stopped: dropped {droppedReplies} reply(s) from Windows' own DHCP" +
+                (failedSends > 0 ? $", {failedSends} of ours could not be re-sent" : string.Empty));
     }
 
     public void Dispose() => Stop();
