@@ -221,16 +221,16 @@ public sealed class HostLeakGuard : IHostLeakGuard, IDisposable
         packet[2] = 0x01; // recursion desired
         packet[5] = 0x01; // one question
 
-        var o = 12;
+        var offset = 12;
         foreach (var label in labels)
         {
-            packet[o++] = (byte)label.Length;
+            packet[offset++] = (byte)label.Length;
             foreach (var c in label)
-                packet[o++] = (byte)c;
+                packet[offset++] = (byte)c;
         }
-        packet[o++] = 0;
-        packet[o++] = 0; packet[o++] = 1; // TYPE A
-        packet[o++] = 0; packet[o++] = 1; // CLASS IN
+        packet[offset++] = 0;
+        packet[offset++] = 0; packet[offset++] = 1; // TYPE A
+        packet[offset++] = 0; packet[offset++] = 1; // CLASS IN
         return packet;
     }
 
