@@ -126,7 +126,7 @@ public sealed class HostLeakGuard : IHostLeakGuard, IDisposable
 
             // Only where the DNS half is actually armed: a half that failed to
             // open has nothing for a probe to run against.
-            if (dnsHandle is { } checkSource)
+            if (dnsHandle is not null)
             {
                 var index = adapterIndex.Value;
                 Spawn("host-dns-guard-check", () => RunSelfCheck(index));
