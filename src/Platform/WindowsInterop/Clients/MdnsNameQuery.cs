@@ -130,8 +130,8 @@ internal static class MdnsNameQuery
 
     internal static string ReverseName(IPAddress address)
     {
-        var b = address.GetAddressBytes();
-        return $"{b[3]}.{b[2]}.{b[1]}.{b[0]}.in-addr.arpa";
+        var bytes = address.GetAddressBytes();
+        return $"{bytes[3]}.{bytes[2]}.{bytes[1]}.{bytes[0]}.in-addr.arpa";
     }
 
     /// <summary>Walks past the echoed question to the first answer record and returns its target, decoding name compression along the way.</summary>

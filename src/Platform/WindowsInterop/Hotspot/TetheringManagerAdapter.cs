@@ -51,10 +51,10 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
     {
         // The preflight runs again on every call, so _natAvailable and CanCutOffClients reflect
         // the latest attempt.
-        _natAvailable = WinDivert.TryPreflight(out var uninstalled);
+        _natAvailable = WinDivert.TryPreflight(out var loadError);
         if (!_natAvailable)
         {
-            RecordNatDiagnostic("WinDivert unavailable (" + uninstalled + "); falling back to ICS sharing");
+            RecordNatDiagnostic("WinDivert unavailable (" + loadError + "); falling back to ICS sharing");
             return false;
         }
 

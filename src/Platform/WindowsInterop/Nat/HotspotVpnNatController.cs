@@ -622,8 +622,8 @@ public sealed class HotspotVpnNatController : IDisposable
         // Idempotent: drop any left behind by a previous run that did not clean up.
         Run("netsh", $"advfirewall firewall delete rule name=\"{HotspotPingRule}\"");
 
-        var otherOctets = hotspotAddress.GetAddressBytes();
-        var hotspotSubnet = $"{otherOctets[0]}.{otherOctets[1]}.{otherOctets[2]}.0/24";
+        var octets = hotspotAddress.GetAddressBytes();
+        var hotspotSubnet = $"{octets[0]}.{octets[1]}.{octets[2]}.0/24";
 
         // ICMPv4 type 8 is an echo request, so only pings to the gateway address are let in.
         if (Run("netsh", $"advfirewall firewall add rule name=\"{HotspotPingRule}\" dir=in action=allow " +

@@ -235,8 +235,8 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
             }
 
             byte[] network = address.GetAddressBytes();
-            uint u = (uint)network[0] << 24 | (uint)network[1] << 16 | (uint)network[2] << 8 | network[3];
-            uint host = (u & (uint.MaxValue << (32 - prefix))) + 1;
+            uint addressValue = (uint)network[0] << 24 | (uint)network[1] << 16 | (uint)network[2] << 8 | network[3];
+            uint host = (addressValue & (uint.MaxValue << (32 - prefix))) + 1;
             return $"{host >> 24}.{(host >> 16) & 0xFF}.{(host >> 8) & 0xFF}.{host & 0xFF}";
         }
 
