@@ -162,7 +162,7 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
             _wifiBand = bandRequested ? label : "Automatic";
 
             // A start on a requested band that fails is retried once on the automatic band.
-            if (result.Status != TetheringOperationStatus.Success & bandRequested)
+            if (result.Status != TetheringOperationStatus.Success && bandRequested)
             {
                 _wifiBand = "Automatic";
                 RecordNatDiagnostic(
