@@ -623,7 +623,7 @@ public sealed class HotspotVpnNatController : IDisposable
         Run("netsh", $"advfirewall firewall delete rule name=\"{HotspotPingRule}\"");
 
         var octets = hotspotAddress.GetAddressBytes();
-        var hotspotSubnet = $"{octets[0]}.{octets[1]}.{octets[2]}.0/24";
+        var hotspotSubnet = $"{octets[0]}.{octets[1]}.{octets[2]}.0/{HotspotPrefixLength}";
 
         // ICMPv4 type 8 is an echo request, so only pings to the gateway address are let in.
         if (Run("netsh", $"advfirewall firewall add rule name=\"{HotspotPingRule}\" dir=in action=allow " +
