@@ -16,7 +16,7 @@ internal enum DhcpMessageType
 }
 
 /// <summary>	
-/// Abstraction over the DHCP listener used by <see cref="HotspotService"/> when it needs
+/// Abstraction over the DHCP listener used by <see cref="HotspotConnectivityFallback"/> when it needs
 /// its own fallback address allocations.
 /// </summary>
 internal interface IHotspotFallbackDhcpServer
