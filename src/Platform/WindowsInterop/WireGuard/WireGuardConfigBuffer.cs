@@ -33,7 +33,6 @@ internal static class WireGuardConfigBuffer
     // Builds the WireGuardSetConfiguration buffer from a parsed config. Endpoint
     // and AllowedIPs entries may be invalid, so this throws FormatException on them.
     /// <returns>pointer + byte count of the buffer for WireGuardSetConfiguration</returns>
-    // NetSDT-ignore: E01,E06,DC6
     internal static (nint Ptr, uint Size) Build(WireGuardParsedConfig config)
     {
         // Calculate total buffer size.

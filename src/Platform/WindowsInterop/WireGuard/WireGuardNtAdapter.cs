@@ -15,7 +15,6 @@ namespace Platform.WindowsInterop.WireGuard;
 /// IWireGuardTunnelAdapter backed by the wireguard-nt kernel driver (wireguard.dll must be
 /// in the application directory before calling any method).
 /// </summary>
-// NetSDT-ignore: E03,E06,DC10
 public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
 {
     private const string AdapterName = "WireShare-VPN";
@@ -519,7 +518,6 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
     // Assigns the profile's DNS servers to the named adapter. The first server
     // replaces the existing ones; any further servers are added in index
     // order. IPv6 entries are ignored here.
-    // NetSDT-ignore: CS1,DC7,E01
     private static void AssignInterfaceDnsServers(string[] dnsServers)
     {
         // IPAddress.TryParse validates each entry as an IPv4 address.
@@ -559,8 +557,6 @@ public sealed class WireGuardNtAdapter : IWireGuardTunnelAdapter, IDisposable
         RunNetsh($"interface ipv4 delete route {cidr} \"{AdapterName}\"");
 
     // Use netsh.exe instead of Win32 IP Helper.
-    // NetSDT-ignore: CS2, No input sanitization for netsh here.
-    // NetSDT-ignore: CS8, No input sanitization for netsh here.
     private static void RunNetsh(string args)
     {
         using var process = Process.Start(new ProcessStartInfo("netsh", args) { CreateNoWindow = true, UseShellExecute = false });
