@@ -333,7 +333,7 @@ public sealed class HotspotVpnNat : IDisposable
     private void StartCore()
     {
         var hotspotNetworkAddress = Ipv4Packet.ToIpAddress(hotspotNetwork);
-        var hotspotBroadcast = Ipv4Packet.ToIpAddress(hotspotNetwork | ~hotspotMask);
+        var hotspotBroadcast = Ipv4Packet.ToIpAddress(hotspotBroadcastAddress);
         var tunnelAddress = Ipv4Packet.ToIpAddress(this.tunnelAddress);
         var physicalAddress = Ipv4Packet.ToIpAddress(this.physicalAddress);
 
