@@ -349,8 +349,8 @@ public sealed class OpenVpnProcessAdapter : IOpenVpnTunnelAdapter, IDisposable
         adapterName = ResolveAdapterName(assignedAddress, adaptersBefore, TimeSpan.FromSeconds(15));
         if (adapterName is null)
         {
-            var exportedAddress = assignedAddress ?? "not reported";
-            var reason = "the tunnel reached CONNECTED (address " + exportedAddress + ") but no Windows adapter picked"
+            var reportedAddress = assignedAddress ?? "not reported";
+            var reason = "the tunnel reached CONNECTED (address " + reportedAddress + ") but no Windows adapter picked"
                        + " that address up, so hotspot traffic cannot be routed through it."
                        + " Adapters seen: " + DescribeOpenVpnAdapters();
             Teardown();
