@@ -23,7 +23,7 @@ public sealed class TetheringManagerAdapter : IHotspotAdapter
     // on the VPN. If WinDivert can't load, the hotspot doesn't start at all.
     private readonly HotspotConnectivityFallback _connectivityFallback = new();
     private readonly HotspotVpnNatController _vpnNat =
-        new(message => RecordNatDiagnostic(message));
+        new(RecordNatDiagnostic);
     /// <summary>
     /// Starts true so CanCutOffClients reports true before the first preflight has run.
     /// </summary>
