@@ -579,9 +579,9 @@ public sealed class HotspotVpnNatController : IDisposable
     /// These follow WinDivert's numbering for priority, layer and flags.
     /// </summary>
     const short GuardPriority = 500;
-    const int NetworkLayer = 0;
-    const int ForwardLayer = 1;
-    const ulong DropFlag = 2;
+    const int NetworkLayer = WinDivertAddress.LayerNetwork;
+    const int ForwardLayer = WinDivertAddress.LayerNetworkForward;
+    const ulong DropFlag = WinDivertAddress.FlagDrop;
 
     void DisableHotspotIpv6(string adapterName)
     {

@@ -40,7 +40,7 @@ public sealed class InternetHold : IInternetHold, IDisposable
     public const string DnsFilter = "outbound and not loopback and (udp.DstPort == 53 or tcp.DstPort == 53)";
 
     // The packet filter's drop flag: matched packets are discarded by the driver.
-    private const ulong DropFlag = 2;
+    private const ulong DropFlag = WinDivertAddress.FlagDrop;
 
     private readonly Action<string> log;
     private readonly object gate = new();
