@@ -33,7 +33,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		// Sends true for the terms flag because acceptance was checked above, and trims email and
 		// name but never the password.
 		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(Endpoints.SignUp, new Shared.Licensing.Api.SignUpRequest(email.Trim(), password, true, name?.Trim()), cancellationToken).ConfigureAwait(false);
-		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? LanguageRegistry.AuthVerificationEmailSentMessage, null, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message);
+		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? AccountMessages.AuthVerificationEmailSentMessage, null, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message);
 	}
 
 	/// <summary>
@@ -49,9 +49,9 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 
 	public async Task<Shared.Contracts.Billing.AccountResult> AcceptTermsAsync(CancellationToken cancellationToken = default)
 	{
-		if (_session.Account == null) { return Bad(LanguageRegistry.AuthNotSignedInMessage); }
+		if (_session.Account == null) { return Bad(AccountMessages.AuthNotSignedInMessage); }
 		var reply = await _client.PostAsync<object>(Endpoints.AcceptTerms, null, cancellationToken).ConfigureAwait(false);
-		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, LanguageRegistry.AuthTermsAcceptedMessage, _session.Account) : Bad(reply.Message);
+		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, AccountMessages.AuthTermsAcceptedMessage, _session.Account) : Bad(reply.Message);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> VerifyEmailAsync(string email, string code, CancellationToken cancellationToken = default)
@@ -61,23 +61,23 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		var plain = new string((code ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
 		// Failures here keep the caller on the email verification step instead of returning it to
 		// the start.
-		if (plain.Length != 6) { return Bad(LanguageRegistry.AuthInvalidVerificationCodeMessage, Shared.Contracts.Billing.AccountNextStep.VerifyEmail); }
+		if (plain.Length != 6) { return Bad(AccountMessages.AuthInvalidVerificationCodeMessage, Shared.Contracts.Billing.AccountNextStep.VerifyEmail); }
 		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(Endpoints.VerifyEmail, new Shared.Licensing.Api.VerifyEmailRequest(email.Trim(), plain), cancellationToken).ConfigureAwait(false);
-		return reply.Ok ? Session(reply.Value, LanguageRegistry.AuthEmailVerifiedMessage) : Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail);
+		return reply.Ok ? Session(reply.Value, AccountMessages.AuthEmailVerifiedMessage) : Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> ResendVerificationAsync(string email, CancellationToken cancellationToken = default)
 	{
 		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(Endpoints.ResendVerify, new Shared.Licensing.Api.EmailRequest(email.Trim()), cancellationToken).ConfigureAwait(false);
-		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? LanguageRegistry.AuthVerificationEmailSentMessage, null, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail);
+		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? AccountMessages.AuthVerificationEmailSentMessage, null, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> SignInAsync(string email, string password, CancellationToken cancellationToken = default)
 	{
 		var invalid = BadEmail(email); if (invalid != null) return Bad(invalid);
-		if (string.IsNullOrEmpty(password)) { return Bad(LanguageRegistry.AuthEnterPasswordMessage); }
+		if (string.IsNullOrEmpty(password)) { return Bad(AccountMessages.AuthEnterPasswordMessage); }
 		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(Endpoints.SignIn, new Shared.Licensing.Api.SignInRequest(email.Trim(), password), cancellationToken).ConfigureAwait(false);
-		if (reply.Ok) { return Session(reply.Value, LanguageRegistry.AuthWelcomeMessage); }
+		if (reply.Ok) { return Session(reply.Value, AccountMessages.AuthWelcomeMessage); }
 		// A 403 from sign-in is treated as an unverified account, so the caller is sent to the
 		// verification step rather than shown a plain failure.
 		return reply.Status == System.Net.HttpStatusCode.Forbidden ? Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message);
@@ -87,15 +87,15 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	{
 		var invalid = BadEmail(email); if (invalid != null) return Bad(invalid);
 		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(Endpoints.ForgotPassword, new Shared.Licensing.Api.EmailRequest(email.Trim()), cancellationToken).ConfigureAwait(false);
-		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? LanguageRegistry.AuthPasswordResetSentMessage) : Bad(reply.Message);
+		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? AccountMessages.AuthPasswordResetSentMessage) : Bad(reply.Message);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> ResetPasswordAsync(string email, string code, string newPassword, CancellationToken cancellationToken = default)
 	{
 		// Same digit filtering as VerifyEmailAsync: only a code with exactly six ASCII digits is
 		// sent.
-		var plain = new string((code ?? LanguageRegistry.AuthEmpty).Where(char.IsAsciiDigit).ToArray());
-		if (plain.Length != 6) { return Bad(LanguageRegistry.AuthInvalidVerificationCodeMessage); }
+		var plain = new string((code ?? AccountMessages.AuthEmpty).Where(char.IsAsciiDigit).ToArray());
+		if (plain.Length != 6) { return Bad(AccountMessages.AuthInvalidVerificationCodeMessage); }
 		// The new password is checked against the email the caller typed, since no session is
 		// required for a reset.
 		var weak = Shared.Licensing.CredentialPolicy.DescribePasswordProblem(newPassword, email);
@@ -103,26 +103,26 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(Endpoints.ResetPassword, new Shared.Licensing.Api.ResetPasswordRequest(email.Trim(), plain, newPassword), cancellationToken).ConfigureAwait(false);
 		// A successful reset returns a session, so the user ends up signed in without a separate
 		// sign-in.
-		return reply.Ok ? Session(reply.Value, LanguageRegistry.AuthPasswordUpdatedMessage) : Bad(reply.Message);
+		return reply.Ok ? Session(reply.Value, AccountMessages.AuthPasswordUpdatedMessage) : Bad(reply.Message);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> ChangePasswordAsync(string currentPassword, string newPassword, CancellationToken cancellationToken = default)
 	{
 		var account = _session.Account;
-		if (account == null) { return Bad(LanguageRegistry.AuthNotSignedInMessage); }
-		if (string.IsNullOrEmpty(currentPassword)) { return Bad(LanguageRegistry.AuthCurrentPasswordRequiredMessage); }
+		if (account == null) { return Bad(AccountMessages.AuthNotSignedInMessage); }
+		if (string.IsNullOrEmpty(currentPassword)) { return Bad(AccountMessages.AuthCurrentPasswordRequiredMessage); }
 		// The strength check uses the signed-in account's email, not caller input.
 		var weak = Shared.Licensing.CredentialPolicy.DescribePasswordProblem(newPassword, account.Email);
 		if (weak != null) { return Bad(weak); }
 		var reply = await _client.PostAsync<object>(Endpoints.ChangePassword, new Shared.Licensing.Api.ChangePasswordRequest(currentPassword, newPassword), cancellationToken).ConfigureAwait(false);
 		// Returns the account captured before the request; the session itself is not restarted.
-		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, LanguageRegistry.AuthPasswordUpdatedMessage, account) : Bad(reply.Message);
+		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, AccountMessages.AuthPasswordUpdatedMessage, account) : Bad(reply.Message);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> DeleteAccountAsync(string password, CancellationToken cancellationToken = default)
 	{
-		if (_session.Account == null) { return Bad(LanguageRegistry.AuthNotSignedInMessage); }
-		if (string.IsNullOrEmpty(password)) { return Bad(LanguageRegistry.AuthEnterPasswordToDeleteMessage); }
+		if (_session.Account == null) { return Bad(AccountMessages.AuthNotSignedInMessage); }
+		if (string.IsNullOrEmpty(password)) { return Bad(AccountMessages.AuthEnterPasswordToDeleteMessage); }
 		var reply = await _client.PostAsync<object>(Endpoints.DeleteAccount, new Shared.Licensing.Api.DeleteAccountRequest(password), cancellationToken).ConfigureAwait(false);
 		// The session is ended only after the server confirms deletion; on failure the user stays
 		// signed in.
@@ -130,7 +130,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		_log("account: deleted");
 		// Ending the session raises Changed, which AccountChanged forwards.
 		_session.End(null);
-		return new Shared.Contracts.Billing.AccountResult(true, LanguageRegistry.AuthAccountDeletedMessage);
+		return new Shared.Contracts.Billing.AccountResult(true, AccountMessages.AuthAccountDeletedMessage);
 	}
 
 	public async Task SignOutAsync(CancellationToken cancellationToken = default)
@@ -143,7 +143,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 			// The session is ended whatever the server's reply, as long as the request completes;
 			// a thrown exception or cancellation leaves it in place.
 			_session.End(null);
-			_log(LanguageRegistry.AuthSignedOutLog);
+			_log(AccountMessages.AuthSignedOutLog);
 		}
 	}
 
@@ -156,9 +156,9 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	{
 		var account = new Shared.Contracts.Billing.AccountProfile(session.Account.Email, session.Account.CreatedAtUtc);
 		_session.Start(session.SessionToken, account);
-		_log(LanguageRegistry.AuthSignedInLog);
+		_log(AccountMessages.AuthSignedInLog);
 		return new Shared.Contracts.Billing.AccountResult(true, message, account, Shared.Contracts.Billing.AccountNextStep.None, session.Account.TermsOutdated);
 	}
-	private static string BadEmail(string email) { return Shared.Licensing.CredentialPolicy.IsValidEmail(email) ? null : LanguageRegistry.AuthEnterValidEmailMessage; }
+	private static string BadEmail(string email) { return Shared.Licensing.CredentialPolicy.IsValidEmail(email) ? null : AccountMessages.AuthEnterValidEmailMessage; }
 	private static Shared.Contracts.Billing.AccountResult Bad(string message, Shared.Contracts.Billing.AccountNextStep step = Shared.Contracts.Billing.AccountNextStep.None) { return new Shared.Contracts.Billing.AccountResult(false, message, null, step); }
 }

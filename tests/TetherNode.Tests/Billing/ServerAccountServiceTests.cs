@@ -65,7 +65,7 @@ public class ServerAccountServiceTests
         var result = await new ServerAccountService(server.Client, server.Session).VerifyEmailAsync("fan@example.com", code);
 
         Assert.False(result.Succeeded);
-        Assert.Equal(requests == 0 ? LanguageRegistry.AuthInvalidVerificationCodeMessage : "That code is not right.", result.Message);
+        Assert.Equal(requests == 0 ? AccountMessages.AuthInvalidVerificationCodeMessage : "That code is not right.", result.Message);
         Assert.Equal(AccountNextStep.VerifyEmail, result.NextStep);
         Assert.Equal(requests, server.Requests.Count);
     }
@@ -103,7 +103,7 @@ public class ServerAccountServiceTests
         // Signed out, the calls that need an account say so without asking the server.
         Assert.False(await accounts.TermsOutdatedAsync());
         Assert.All([await accounts.AcceptTermsAsync(), await accounts.ChangePasswordAsync("secret123", "secret456"), await accounts.DeleteAccountAsync("secret123")],
-            result => Assert.Equal((false, LanguageRegistry.AuthNotSignedInMessage), (result.Succeeded, result.Message)));
+            result => Assert.Equal((false, AccountMessages.AuthNotSignedInMessage), (result.Succeeded, result.Message)));
         await accounts.SignOutAsync();
     }
 }

@@ -3,7 +3,7 @@ namespace Service.Licensing;
 /// <summary>
 /// What ServerAccountService shows and logs when the server's own message does not apply.
 /// </summary>
-public static class LanguageRegistry
+public static class AccountMessages
 {
     public const string AuthEmpty = "";
     public const string AuthVerificationEmailSentMessage = "We sent a 6-digit code to your email. Enter it to verify your address.";
