@@ -32,7 +32,7 @@ const string SessionEnded = "Your session has ended. Sign in again.";
 
 // ----- account -----
 
-app.MapPost(Endpoints.SignUp, (SignUpRequest body) =>
+app.MapPost(AccountRoutes.SignUp, (SignUpRequest body) =>
 {
     if (!CredentialPolicy.IsValidEmail(body.Email))
         return Refuse(400, ApiErrorCodes.Validation, "Enter a valid email address.");
@@ -53,7 +53,7 @@ app.MapPost(Endpoints.SignUp, (SignUpRequest body) =>
     return Results.Json(new AcceptedResponse("We sent a 6-digit code to " + key + "."), statusCode: 202);
 });
 
-app.MapPost(Endpoints.VerifyEmail, (VerifyEmailRequest body) =>
+app.MapPost(AccountRoutes.VerifyEmail, (VerifyEmailRequest body) =>
 {
     lock (gate)
     {
@@ -65,7 +65,7 @@ app.MapPost(Endpoints.VerifyEmail, (VerifyEmailRequest body) =>
     }
 });
 
-app.MapPost(Endpoints.ResendVerify, (EmailRequest body) =>
+app.MapPost(AccountRoutes.ResendVerify, (EmailRequest body) =>
 {
     lock (gate)
     {
@@ -75,7 +75,7 @@ app.MapPost(Endpoints.ResendVerify, (EmailRequest body) =>
     return Results.Json(new AcceptedResponse("If that address waits for verification, a new code is on its way."), statusCode: 202);
 });
 
-app.MapPost(Endpoints.SignIn, (SignInRequest body) =>
+app.MapPost(AccountRoutes.SignIn, (SignInRequest body) =>
 {
     lock (gate)
     {
@@ -90,7 +90,7 @@ app.MapPost(Endpoints.SignIn, (SignInRequest body) =>
     }
 });
 
-app.MapPost(Endpoints.ForgotPassword, (EmailRequest body) =>
+app.MapPost(AccountRoutes.ForgotPassword, (EmailRequest body) =>
 {
     lock (gate)
     {
@@ -101,7 +101,7 @@ app.MapPost(Endpoints.ForgotPassword, (EmailRequest body) =>
     return Results.Json(new AcceptedResponse("If an account uses that address, a reset code is on its way."), statusCode: 202);
 });
 
-app.MapPost(Endpoints.ResetPassword, (ResetPasswordRequest body) =>
+app.MapPost(AccountRoutes.ResetPassword, (ResetPasswordRequest body) =>
 {
     lock (gate)
     {
@@ -118,12 +118,12 @@ app.MapPost(Endpoints.ResetPassword, (ResetPasswordRequest body) =>
     }
 });
 
-app.MapGet(Endpoints.Account, (HttpRequest request) => SignedIn(request, account =>
+app.MapGet(AccountRoutes.Account, (HttpRequest request) => SignedIn(request, account =>
     Results.Json(new AccountDto(account.Email, account.CreatedAtUtc))));
 
-app.MapPost(Endpoints.AcceptTerms, (HttpRequest request) => SignedIn(request, _ => Results.Json(new { })));
+app.MapPost(AccountRoutes.AcceptTerms, (HttpRequest request) => SignedIn(request, _ => Results.Json(new { })));
 
-app.MapPost(Endpoints.ChangePassword, (HttpRequest request, ChangePasswordRequest body) => SignedIn(request, account =>
+app.MapPost(AccountRoutes.ChangePassword, (HttpRequest request, ChangePasswordRequest body) => SignedIn(request, account =>
 {
     if (!account.Checks(body.CurrentPassword))
         return Refuse(400, ApiErrorCodes.InvalidCredentials, "The current password is not right.");
@@ -133,7 +133,7 @@ app.MapPost(Endpoints.ChangePassword, (HttpRequest request, ChangePasswordReques
     return Results.Json(new { });
 }));
 
-app.MapPost(Endpoints.DeleteAccount, (HttpRequest request, DeleteAccountRequest body) => SignedIn(request, account =>
+app.MapPost(AccountRoutes.DeleteAccount, (HttpRequest request, DeleteAccountRequest body) => SignedIn(request, account =>
 {
     if (!account.Checks(body.Password))
         return Refuse(400, ApiErrorCodes.InvalidCredentials, "The password is not right.");
@@ -142,7 +142,7 @@ app.MapPost(Endpoints.DeleteAccount, (HttpRequest request, DeleteAccountRequest 
     return Results.Json(new { });
 }));
 
-app.MapPost(Endpoints.SignOut, (HttpRequest request) =>
+app.MapPost(AccountRoutes.SignOut, (HttpRequest request) =>
 {
     lock (gate)
         sessions.Remove(Token(request));

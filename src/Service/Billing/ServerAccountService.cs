@@ -32,7 +32,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		if (!acceptTerms) return Bad(TermsRequired);
 		// Sends true for the terms flag because acceptance was checked above, and trims email and
 		// name but never the password.
-		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(Endpoints.SignUp, new Shared.Licensing.Api.SignUpRequest(email.Trim(), password, true, name?.Trim()), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(AccountRoutes.SignUp, new Shared.Licensing.Api.SignUpRequest(email.Trim(), password, true, name?.Trim()), cancellationToken).ConfigureAwait(false);
 		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? AccountMessages.AuthVerificationEmailSentMessage, null, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message);
 	}
 
@@ -43,14 +43,14 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	public async Task<bool> TermsOutdatedAsync(CancellationToken cancellationToken = default)
 	{
 		if (_session.Token == null) { return false; }
-		var reply = await _client.GetAsync<Shared.Licensing.Api.AccountDto>(Endpoints.Account, cancellationToken).ConfigureAwait(false);
+		var reply = await _client.GetAsync<Shared.Licensing.Api.AccountDto>(AccountRoutes.Account, cancellationToken).ConfigureAwait(false);
 		return reply.Ok && reply.Value != null && reply.Value.TermsOutdated;
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> AcceptTermsAsync(CancellationToken cancellationToken = default)
 	{
 		if (_session.Account == null) { return Bad(AccountMessages.AuthNotSignedInMessage); }
-		var reply = await _client.PostAsync<object>(Endpoints.AcceptTerms, null, cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<object>(AccountRoutes.AcceptTerms, null, cancellationToken).ConfigureAwait(false);
 		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, AccountMessages.AuthTermsAcceptedMessage, _session.Account) : Bad(reply.Message);
 	}
 
@@ -62,13 +62,13 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		// Failures here keep the caller on the email verification step instead of returning it to
 		// the start.
 		if (plain.Length != 6) { return Bad(AccountMessages.AuthInvalidVerificationCodeMessage, Shared.Contracts.Billing.AccountNextStep.VerifyEmail); }
-		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(Endpoints.VerifyEmail, new Shared.Licensing.Api.VerifyEmailRequest(email.Trim(), plain), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(AccountRoutes.VerifyEmail, new Shared.Licensing.Api.VerifyEmailRequest(email.Trim(), plain), cancellationToken).ConfigureAwait(false);
 		return reply.Ok ? Session(reply.Value, AccountMessages.AuthEmailVerifiedMessage) : Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail);
 	}
 
 	public async Task<Shared.Contracts.Billing.AccountResult> ResendVerificationAsync(string email, CancellationToken cancellationToken = default)
 	{
-		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(Endpoints.ResendVerify, new Shared.Licensing.Api.EmailRequest(email.Trim()), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(AccountRoutes.ResendVerify, new Shared.Licensing.Api.EmailRequest(email.Trim()), cancellationToken).ConfigureAwait(false);
 		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? AccountMessages.AuthVerificationEmailSentMessage, null, Shared.Contracts.Billing.AccountNextStep.VerifyEmail) : Bad(reply.Message, Shared.Contracts.Billing.AccountNextStep.VerifyEmail);
 	}
 
@@ -76,7 +76,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	{
 		var invalid = BadEmail(email); if (invalid != null) return Bad(invalid);
 		if (string.IsNullOrEmpty(password)) { return Bad(AccountMessages.AuthEnterPasswordMessage); }
-		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(Endpoints.SignIn, new Shared.Licensing.Api.SignInRequest(email.Trim(), password), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(AccountRoutes.SignIn, new Shared.Licensing.Api.SignInRequest(email.Trim(), password), cancellationToken).ConfigureAwait(false);
 		if (reply.Ok) { return Session(reply.Value, AccountMessages.AuthWelcomeMessage); }
 		// A 403 from sign-in is treated as an unverified account, so the caller is sent to the
 		// verification step rather than shown a plain failure.
@@ -86,7 +86,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	public async Task<Shared.Contracts.Billing.AccountResult> RequestPasswordResetAsync(string email, CancellationToken cancellationToken = default)
 	{
 		var invalid = BadEmail(email); if (invalid != null) return Bad(invalid);
-		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(Endpoints.ForgotPassword, new Shared.Licensing.Api.EmailRequest(email.Trim()), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<Shared.Licensing.Api.AcceptedResponse>(AccountRoutes.ForgotPassword, new Shared.Licensing.Api.EmailRequest(email.Trim()), cancellationToken).ConfigureAwait(false);
 		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, reply.Value?.Message ?? AccountMessages.AuthPasswordResetSentMessage) : Bad(reply.Message);
 	}
 
@@ -100,7 +100,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		// required for a reset.
 		var weak = Shared.Licensing.CredentialPolicy.DescribePasswordProblem(newPassword, email);
 		if (weak != null) { return Bad(weak); }
-		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(Endpoints.ResetPassword, new Shared.Licensing.Api.ResetPasswordRequest(email.Trim(), plain, newPassword), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<Shared.Licensing.Api.SessionResponse>(AccountRoutes.ResetPassword, new Shared.Licensing.Api.ResetPasswordRequest(email.Trim(), plain, newPassword), cancellationToken).ConfigureAwait(false);
 		// A successful reset returns a session, so the user ends up signed in without a separate
 		// sign-in.
 		return reply.Ok ? Session(reply.Value, AccountMessages.AuthPasswordUpdatedMessage) : Bad(reply.Message);
@@ -114,7 +114,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		// The strength check uses the signed-in account's email, not caller input.
 		var weak = Shared.Licensing.CredentialPolicy.DescribePasswordProblem(newPassword, account.Email);
 		if (weak != null) { return Bad(weak); }
-		var reply = await _client.PostAsync<object>(Endpoints.ChangePassword, new Shared.Licensing.Api.ChangePasswordRequest(currentPassword, newPassword), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<object>(AccountRoutes.ChangePassword, new Shared.Licensing.Api.ChangePasswordRequest(currentPassword, newPassword), cancellationToken).ConfigureAwait(false);
 		// Returns the account captured before the request; the session itself is not restarted.
 		return reply.Ok ? new Shared.Contracts.Billing.AccountResult(true, AccountMessages.AuthPasswordUpdatedMessage, account) : Bad(reply.Message);
 	}
@@ -123,7 +123,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	{
 		if (_session.Account == null) { return Bad(AccountMessages.AuthNotSignedInMessage); }
 		if (string.IsNullOrEmpty(password)) { return Bad(AccountMessages.AuthEnterPasswordToDeleteMessage); }
-		var reply = await _client.PostAsync<object>(Endpoints.DeleteAccount, new Shared.Licensing.Api.DeleteAccountRequest(password), cancellationToken).ConfigureAwait(false);
+		var reply = await _client.PostAsync<object>(AccountRoutes.DeleteAccount, new Shared.Licensing.Api.DeleteAccountRequest(password), cancellationToken).ConfigureAwait(false);
 		// The session is ended only after the server confirms deletion; on failure the user stays
 		// signed in.
 		if (!reply.Ok) return Bad(reply.Message);
@@ -139,7 +139,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 		// event.
 		if (_session.Token != null)
 		{
-			await _client.PostAsync<object>(Endpoints.SignOut, null, cancellationToken).ConfigureAwait(false);
+			await _client.PostAsync<object>(AccountRoutes.SignOut, null, cancellationToken).ConfigureAwait(false);
 			// The session is ended whatever the server's reply, as long as the request completes;
 			// a thrown exception or cancellation leaves it in place.
 			_session.End(null);

@@ -42,7 +42,7 @@ sealed class FakeLicensingServer : HttpMessageHandler
     /// </summary>
     public async Task SignInAsync()
     {
-        Answer(HttpMethod.Post, Endpoints.SignIn, HttpStatusCode.OK,
+        Answer(HttpMethod.Post, AccountRoutes.SignIn, HttpStatusCode.OK,
             new SessionResponse("session-token", new AccountDto("fan@example.com", DateTimeOffset.UtcNow)));
         Assert.True((await new ServerAccountService(Client, Session).SignInAsync("fan@example.com", "secret123")).Succeeded);
     }

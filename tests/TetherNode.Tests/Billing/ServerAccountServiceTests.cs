@@ -12,7 +12,7 @@ public class ServerAccountServiceTests
     public async Task Sign_up_sends_the_account_and_leads_to_verification()
     {
         var server = new FakeLicensingServer()
-            .Answer(HttpMethod.Post, Endpoints.SignUp, HttpStatusCode.Accepted, new AcceptedResponse("Code sent."));
+            .Answer(HttpMethod.Post, AccountRoutes.SignUp, HttpStatusCode.Accepted, new AcceptedResponse("Code sent."));
 
         var result = await new ServerAccountService(server.Client, server.Session).SignUpAsync(" fan@example.com ", "secret123", true, "Fan");
 
@@ -30,7 +30,7 @@ public class ServerAccountServiceTests
     public async Task A_refused_sign_in_shows_the_servers_message(HttpStatusCode status, AccountNextStep next)
     {
         var server = new FakeLicensingServer()
-            .Answer(HttpMethod.Post, Endpoints.SignIn, status, new ApiError(ApiErrorCodes.InvalidCredentials, "Wrong email address or password."));
+            .Answer(HttpMethod.Post, AccountRoutes.SignIn, status, new ApiError(ApiErrorCodes.InvalidCredentials, "Wrong email address or password."));
         var accounts = new ServerAccountService(server.Client, server.Session);
 
         var result = await accounts.SignInAsync("fan@example.com", "wrong-pass1");
@@ -45,7 +45,7 @@ public class ServerAccountServiceTests
     public async Task A_401_ends_the_session_with_the_servers_reason()
     {
         var server = new FakeLicensingServer()
-            .Answer(HttpMethod.Get, Endpoints.Account, HttpStatusCode.Unauthorized, new ApiError(ApiErrorCodes.Unauthorized, "Signed out from the portal."));
+            .Answer(HttpMethod.Get, AccountRoutes.Account, HttpStatusCode.Unauthorized, new ApiError(ApiErrorCodes.Unauthorized, "Signed out from the portal."));
         await server.SignInAsync();
         var accounts = new ServerAccountService(server.Client, server.Session);
 
@@ -60,7 +60,7 @@ public class ServerAccountServiceTests
     public async Task A_wrong_verification_code_keeps_the_verification_step(string code, int requests)
     {
         var server = new FakeLicensingServer()
-            .Answer(HttpMethod.Post, Endpoints.VerifyEmail, HttpStatusCode.BadRequest, new ApiError(ApiErrorCodes.InvalidCode, "That code is not right."));
+            .Answer(HttpMethod.Post, AccountRoutes.VerifyEmail, HttpStatusCode.BadRequest, new ApiError(ApiErrorCodes.InvalidCode, "That code is not right."));
 
         var result = await new ServerAccountService(server.Client, server.Session).VerifyEmailAsync("fan@example.com", code);
 
@@ -74,13 +74,13 @@ public class ServerAccountServiceTests
     public async Task Forgot_password_asks_the_server_for_a_code()
     {
         var server = new FakeLicensingServer()
-            .Answer(HttpMethod.Post, Endpoints.ForgotPassword, HttpStatusCode.Accepted, new AcceptedResponse("A code is on its way."));
+            .Answer(HttpMethod.Post, AccountRoutes.ForgotPassword, HttpStatusCode.Accepted, new AcceptedResponse("A code is on its way."));
 
         var result = await new ServerAccountService(server.Client, server.Session).RequestPasswordResetAsync("fan@example.com");
 
         Assert.True(result.Succeeded);
         Assert.Equal("A code is on its way.", result.Message);
-        Assert.Equal(["POST " + Endpoints.ForgotPassword], server.Requests);
+        Assert.Equal(["POST " + AccountRoutes.ForgotPassword], server.Requests);
     }
 
     [Fact]

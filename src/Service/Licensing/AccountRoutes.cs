@@ -3,7 +3,7 @@ namespace Service.Licensing;
 /// <summary>
 /// The licensing server's account routes, in the style of ReportingRoutes: no leading slash.
 /// </summary>
-public static class Endpoints
+public static class AccountRoutes
 {
     public const string SignUp = "v1/account/sign-up";
     public const string Account = "v1/account";
