@@ -94,7 +94,7 @@ public sealed class ServerAccountService : Shared.Contracts.Billing.IAccountServ
 	{
 		// Same digit filtering as VerifyEmailAsync: only a code with exactly six ASCII digits is
 		// sent.
-		var plain = new string((code ?? AccountMessages.AuthEmpty).Where(char.IsAsciiDigit).ToArray());
+		var plain = new string((code ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
 		if (plain.Length != 6) { return Bad(AccountMessages.AuthInvalidVerificationCodeMessage); }
 		// The new password is checked against the email the caller typed, since no session is
 		// required for a reset.

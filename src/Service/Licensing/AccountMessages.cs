@@ -5,7 +5,6 @@ namespace Service.Licensing;
 /// </summary>
 public static class AccountMessages
 {
-    public const string AuthEmpty = "";
     public const string AuthVerificationEmailSentMessage = "We sent a 6-digit code to your email. Enter it to verify your address.";
     public const string AuthNotSignedInMessage = "Sign in to your account first.";
     public const string AuthTermsAcceptedMessage = "Thanks, you have agreed to the current Terms.";
