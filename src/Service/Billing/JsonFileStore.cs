@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace Service.Billing;
 
 /// <summary>
-/// One value kept as JSON in one file. KeyedCache, Store and JsonKeyStore all load and save
-/// through it; only KeyedCache encrypts what it writes.
+/// One value kept as JSON in one file. ProtectedJsonStore, Store and JsonKeyStore all load and save
+/// through it; only ProtectedJsonStore encrypts what it writes.
 /// </summary>
 class JsonFileStore<T> where T : class
 {

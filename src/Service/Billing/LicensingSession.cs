@@ -9,7 +9,7 @@ namespace Service.Billing;
 public sealed class LicensingSession
 {
   readonly object gate = new object();
-  readonly KeyedCache<LicensingSession.Stored> store;
+  readonly ProtectedJsonStore<LicensingSession.Stored> store;
   LicensingSession.Stored stored;
   string endedBecause;
 
@@ -17,7 +17,7 @@ public sealed class LicensingSession
 
   public LicensingSession(string path)
   {
-    this.store = new KeyedCache<LicensingSession.Stored>(path, "session");
+    this.store = new ProtectedJsonStore<LicensingSession.Stored>(path, "session");
     this.stored = this.store.Load();
   }
 

@@ -4,12 +4,12 @@ using System.Text.Json;
 
 namespace Service.Billing;
 
-sealed class KeyedCache<T> : JsonFileStore<T> where T : class
+sealed class ProtectedJsonStore<T> : JsonFileStore<T> where T : class
 {
   static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
   readonly byte[] entropy;
 
-  public KeyedCache(string path, string purpose)
+  public ProtectedJsonStore(string path, string purpose)
     : base(path, JsonOptions)
   {
     // Purpose-specific entropy keeps a cache written for one purpose from decrypting under
