@@ -8,7 +8,7 @@ public static class MessageResources
     public const string HotspotIdleUnprotectedReason = "No device is carrying traffic over the hotspot yet, so forwarding waits until one does.";
 
     /// <summary>Followed by the number of candidates.</summary>
-    public const string CatU07RouteTableYielded = "The adapter scan found ";
+    public const string AdapterScanFoundPrefix = "The adapter scan found ";
 
     public const string StartupActionRestoreUpstreamMissing = "Restored the previous session, but its upstream adapter is no longer present.";
 
@@ -24,13 +24,13 @@ public static class MessageResources
 
     public const string ExternalVpnAttachmentChangeGraceReason = "The VPN app's adapter went down while it was being shared.";
 
-    public const string CatX03ExternalVpnAttachedToggle = "A VPN app is being shared; stop sharing it before choosing another upstream.";
+    public const string ExternalVpnAttachedReason = "A VPN app is being shared; stop sharing it before choosing another upstream.";
 
     /// <summary>Upstream id of an attached VPN app whose adapter has no id or name.</summary>
-    public const string CatI09ExternalVpnText = "external-vpn";
+    public const string ExternalVpnFallbackId = "external-vpn";
 
     /// <summary>Upstream name of an attached VPN app whose adapter has no name.</summary>
-    public const string CatO07ExternalVpnText = "VPN app";
+    public const string ExternalVpnFallbackName = "VPN app";
 
-    public const string CatO11ExternalVpnUpstreamUserOwnedText = "Another VPN app's connection, which that app manages.";
+    public const string ExternalVpnUpstreamUserOwnedText = "Another VPN app's connection, which that app manages.";
 }

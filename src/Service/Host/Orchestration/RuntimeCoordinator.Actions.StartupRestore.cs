@@ -109,7 +109,7 @@ public sealed partial class RuntimeCoordinator
         var candidates = _networkAdapterInventory.GetKnownAdapters();
         _diagnosticLog.Record(
             "NetworkAdapters",
-            MessageResources.CatU07RouteTableYielded + candidates.Count + " candidate(s).");
+            MessageResources.AdapterScanFoundPrefix + candidates.Count + " candidate(s).");
         return candidates;
     }
 

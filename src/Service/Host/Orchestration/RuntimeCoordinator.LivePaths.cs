@@ -197,7 +197,7 @@ public sealed partial class RuntimeCoordinator
         // adapter is picked.
         if (GetSnapshot().External.ConnectionState != TunnelConnectionState.Disconnected)
         {
-            throw new TunnelBusyException(MessageResources.CatX03ExternalVpnAttachedToggle);
+            throw new TunnelBusyException(MessageResources.ExternalVpnAttachedReason);
         }
 
         var selectedAdapter = _networkAdapterInventory.GetKnownAdapters()
@@ -549,10 +549,10 @@ public sealed partial class RuntimeCoordinator
     private static UpstreamSelection ExternalSelection(ExternalTunnelStatus status)
     {
         return new UpstreamSelection(
-            status.AdapterId ?? status.AdapterName ?? MessageResources.CatI09ExternalVpnText,
-            status.AdapterName ?? MessageResources.CatO07ExternalVpnText,
+            status.AdapterId ?? status.AdapterName ?? MessageResources.ExternalVpnFallbackId,
+            status.AdapterName ?? MessageResources.ExternalVpnFallbackName,
             UpstreamKind.ExternalVpn,
             status.IsSharable,
-            status.LastError ?? MessageResources.CatO11ExternalVpnUpstreamUserOwnedText);
+            status.LastError ?? MessageResources.ExternalVpnUpstreamUserOwnedText);
     }
 }
