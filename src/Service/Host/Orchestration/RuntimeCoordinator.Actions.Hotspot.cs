@@ -20,7 +20,7 @@ public sealed partial class RuntimeCoordinator
         // The scanner stops and both flags are cleared before the adapter stops, so a
         // re-evaluation running alongside does not resume sharing or treat the hotspot as foreign.
         _clientScanner.Stop();
-        _restoreOnLaunchIntent = false;
+        _resumeSharingWhenReady = false;
         _hotspotConnectedSince = null;
         var stopped = _hotspotService.Stop(GetSnapshot());
         return ApplyProtectionPolicy(stopped, "Hotspot", "Hotspot was stopped.");
@@ -39,7 +39,7 @@ public sealed partial class RuntimeCoordinator
         _hotspotAdapter.BlockForwarding();
         _stateStore.ApplySnapshot(snapshot with { HotspotState = HotspotOperationalState.On }, summary);
         _diagnosticLog.Record("ForwardingPolicy", message);
-        _restoreOnLaunchIntent = true;
+        _resumeSharingWhenReady = true;
         return _stateStore.GetSnapshot();
     }
 

@@ -32,7 +32,7 @@ public sealed partial class RuntimeCoordinator
             && snapshot.HotspotState is HotspotOperationalState.On or HotspotOperationalState.Starting)
         {
             _clientScanner.Stop();
-            _restoreOnLaunchIntent = false;
+            _resumeSharingWhenReady = false;
             _hotspotConnectedSince = null;
             snapshot = snapshot with { HotspotState = HotspotOperationalState.Off };
             _diagnosticLog.Record("ForwardingPolicy", "Hotspot turned off automatically — the hotspot adapter is no longer running. Check the Hotspot tab for details, then restart manually.");
@@ -116,7 +116,7 @@ public sealed partial class RuntimeCoordinator
         // A safe path resets the grace clock, so a later failure gets a full grace period.
         if (!HasUnsafePath(updated))
         {
-            _lastReEvaluatePathAt = null;
+            _pathUnsafeSince = null;
         }
 
         // Suspension only applies while the hotspot is on; a transient tunnel drop alone still
@@ -130,7 +130,7 @@ public sealed partial class RuntimeCoordinator
         }
 
         // Forwarding was suspended with the hotspot left on; resume it once the path is ready again.
-        if (updated.ProtectionState == ProtectionState.Ready && _restoreOnLaunchIntent)
+        if (updated.ProtectionState == ProtectionState.Ready && _resumeSharingWhenReady)
         {
             // Sharing is re-pointed at the current upstream before scanning resumes, and the flag
             // is cleared only after the On state is stored.
@@ -138,7 +138,7 @@ public sealed partial class RuntimeCoordinator
             _clientScanner.Start();
             _stateStore.ApplySnapshot(updated with { HotspotState = HotspotOperationalState.On }, HotspotDefaults.PersistentBlockOnInterfaceExists);
             _diagnosticLog.Record("ForwardingPolicy", MessageResources.PersistentBlockOnUserIntent);
-            _restoreOnLaunchIntent = false;
+            _resumeSharingWhenReady = false;
             return _stateStore.GetSnapshot();
         }
 

@@ -50,7 +50,7 @@ public sealed partial class RuntimeCoordinator
     {
         if (!HasUnsafePath(snapshot))
         {
-            _lastReEvaluatePathAt = null;
+            _pathUnsafeSince = null;
             return snapshot;
         }
 
@@ -58,8 +58,8 @@ public sealed partial class RuntimeCoordinator
         // The clock starts at the first unsafe pass and keeps running across later passes.
         // Example: first seen at t=0 with no transient failure, shutdown happens on the first pass
         // at t≥45 s.
-        _lastReEvaluatePathAt ??= _clock();
-        var elapsed = _clock() - _lastReEvaluatePathAt.Value;
+        _pathUnsafeSince ??= _clock();
+        var elapsed = _clock() - _pathUnsafeSince.Value;
         var gracePeriod = transientFailure?.Duration ?? TunnelRestartGracePeriod;
         if (elapsed < gracePeriod)
         {
@@ -75,7 +75,7 @@ public sealed partial class RuntimeCoordinator
             || snapshot.External.ConnectionState != TunnelConnectionState.Disconnected;
         if (!hasLiveState)
         {
-            _lastReEvaluatePathAt = null;
+            _pathUnsafeSince = null;
             return snapshot;
         }
 
@@ -84,7 +84,7 @@ public sealed partial class RuntimeCoordinator
         var completedSteps = ShutdownCore(transientFailure is null
             ? $"the path through '{upstreamLabel}' stayed unsafe"
             : transientFailure.Value.Reason);
-        _lastReEvaluatePathAt = null;
+        _pathUnsafeSince = null;
 
         var summary = transientFailure is null
             ? $"The path through '{upstreamLabel}' stayed unsafe for more than {TunnelRestartGracePeriod.TotalSeconds:0} seconds; sharing was shut down ({FormatCleanupSteps(completedSteps)}). Connect a healthy VPN to share again."

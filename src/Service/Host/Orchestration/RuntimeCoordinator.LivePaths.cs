@@ -49,7 +49,7 @@ public sealed partial class RuntimeCoordinator
 
         _hotspotSsid = ssid;
         _hotspotPassword = password;
-        _restoreOnLaunchIntent = false;
+        _resumeSharingWhenReady = false;
 
         var current = GetSnapshot();
         var startResult = _hotspotService.Start(current, ssid, password, current.SelectedUpstream?.DisplayName);
@@ -130,7 +130,7 @@ public sealed partial class RuntimeCoordinator
         }
 
         RunCleanupStep(completedSteps, "Leak guard", _hostLeakGuard.Release);
-        _restoreOnLaunchIntent = false;
+        _resumeSharingWhenReady = false;
         _hotspotConnectedSince = null;
 
         _diagnosticLog.Record(

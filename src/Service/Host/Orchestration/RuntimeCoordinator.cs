@@ -60,9 +60,9 @@ public sealed partial class RuntimeCoordinator
     private readonly TetheringClientScanner _clientScanner;
     private EventHandler? _deviceControlsChanged;
     // Set while the hotspot stays on with forwarding blocked, so sharing resumes once the path is ready.
-    private bool _restoreOnLaunchIntent;
+    private bool _resumeSharingWhenReady;
     // When the path was first seen unsafe; null while it is safe.
-    private DateTimeOffset? _lastReEvaluatePathAt;
+    private DateTimeOffset? _pathUnsafeSince;
     private StartupRestoreRecord? _persistedPreferences;
     private string _lastStartupAction = HotspotDefaults.StartupActionOn;
     private int _isShuttingDown;
