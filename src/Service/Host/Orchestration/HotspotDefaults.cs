@@ -14,9 +14,9 @@ public static class HotspotDefaults
     /// </summary>
     public static readonly string Password = RandomNumberGenerator.GetString("abcdefghjkmnpqrstuvwxyz23456789", 12);
 
-    public const string StartupActionOn = "Restoring the previous session.";
+    public const string StartupActionRestoring = "Restoring the previous session.";
 
     public const string StartupActionNoPreviousSession = "No previous session was saved; starting with the defaults.";
 
-    public const string PersistentBlockOnInterfaceExists = "Forwarding resumed: a protected path is available again.";
+    public const string ForwardingResumedSummary = "Forwarding resumed: a protected path is available again.";
 }

@@ -14,7 +14,7 @@ public static class MessageResources
 
     public const string StartupActionRestoreApplied = "Restored the previous session's hotspot, share mode and upstream.";
 
-    public const string PersistentBlockOnUserIntent = "The hotspot kept on while forwarding was blocked is sharing again.";
+    public const string ForwardingResumedMessage = "The hotspot kept on while forwarding was blocked is sharing again.";
 
     public const string LastSelectedUpstreamDisplayNameFallback = "the last selected upstream";
 

@@ -136,8 +136,8 @@ public sealed partial class RuntimeCoordinator
             // is cleared only after the On state is stored.
             _hotspotAdapter.ReconfigureSharing(updated.SelectedUpstream?.DisplayName);
             _clientScanner.Start();
-            _stateStore.ApplySnapshot(updated with { HotspotState = HotspotOperationalState.On }, HotspotDefaults.PersistentBlockOnInterfaceExists);
-            _diagnosticLog.Record("ForwardingPolicy", MessageResources.PersistentBlockOnUserIntent);
+            _stateStore.ApplySnapshot(updated with { HotspotState = HotspotOperationalState.On }, HotspotDefaults.ForwardingResumedSummary);
+            _diagnosticLog.Record("ForwardingPolicy", MessageResources.ForwardingResumedMessage);
             _resumeSharingWhenReady = false;
             return _stateStore.GetSnapshot();
         }

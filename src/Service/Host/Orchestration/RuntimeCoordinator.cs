@@ -64,7 +64,7 @@ public sealed partial class RuntimeCoordinator
     // When the path was first seen unsafe; null while it is safe.
     private DateTimeOffset? _pathUnsafeSince;
     private StartupRestoreRecord? _persistedPreferences;
-    private string _lastStartupAction = HotspotDefaults.StartupActionOn;
+    private string _lastStartupAction = HotspotDefaults.StartupActionRestoring;
     private int _isShuttingDown;
     // When this app started the hotspot; null when the running hotspot was not started here.
     private DateTimeOffset? _hotspotConnectedSince;
