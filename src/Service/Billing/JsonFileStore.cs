@@ -31,7 +31,7 @@ class JsonFileStore<T> where T : class
       if (!File.Exists(path))
         return default (T);
       // Unreadable, corrupt or inaccessible files are deleted and treated as absent.
-      return JsonSerializer.Deserialize<T>((ReadOnlySpan<byte>) this.Unprotect(File.ReadAllBytes(path)), options);
+      return JsonSerializer.Deserialize<T>(this.Unprotect(File.ReadAllBytes(path)), options);
     }
     catch (Exception ex) when (ex is CryptographicException || ex is JsonException || ex is IOException || ex is UnauthorizedAccessException)
     {

@@ -35,7 +35,7 @@ public sealed class LicensingSession
     get
     {
       lock (this.gate)
-        return this.stored == null ? (AccountProfile) null : new AccountProfile(this.stored.Email, this.stored.CreatedAtUtc);
+        return this.stored == null ? null : new AccountProfile(this.stored.Email, this.stored.CreatedAtUtc);
     }
   }
 
@@ -44,13 +44,13 @@ public sealed class LicensingSession
     lock (this.gate)
     {
       this.stored = new LicensingSession.Stored(token, account.Email, account.CreatedAtUtc);
-      this.endedBecause = (string) null;
+      this.endedBecause = null;
       this.store.Save(this.stored);
     }
     EventHandler changed = this.Changed;
     if (changed == null)
       return;
-    changed((object) this, EventArgs.Empty);
+    changed(this, EventArgs.Empty);
   }
 
   public string EndedBecause
@@ -68,7 +68,7 @@ public sealed class LicensingSession
     lock (this.gate)
     {
       flag = this.stored != null;
-      this.stored = (LicensingSession.Stored) null;
+      this.stored = null;
       // The reason is recorded only when a session was actually active, so a repeated End keeps
       // the first reason and raises no event.
       if (flag)
@@ -80,7 +80,7 @@ public sealed class LicensingSession
     EventHandler changed = this.Changed;
     if (changed == null)
       return;
-    changed((object) this, EventArgs.Empty);
+    changed(this, EventArgs.Empty);
   }
 
   sealed record Stored(

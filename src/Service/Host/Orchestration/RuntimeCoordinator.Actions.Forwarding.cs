@@ -146,7 +146,7 @@ public sealed partial class RuntimeCoordinator
         {
             return WireGuardConfigParser.Parse(profile.ConfigText).Peers
                 .Where(peer => peer.EndpointHost is not null)
-                .Select(peer => new TunnelEndpoint(peer.EndpointHost!, (int)peer.EndpointPort))
+                .Select(peer => new TunnelEndpoint(peer.EndpointHost!, peer.EndpointPort))
                 .ToArray();
         }
         catch (Exception ex)
