@@ -594,8 +594,8 @@ public sealed class ComputerReporter : IDisposable
 
         report = report with { Control = client.Control switch
         {
-            ClientControl.Disconnected => "disconnected",
-            ClientControl.Blocked => "blocked",
+            ClientControl.Disconnected => DeviceControlKinds.Disconnected,
+            ClientControl.Blocked => DeviceControlKinds.Blocked,
             _ => null,
         } };
 

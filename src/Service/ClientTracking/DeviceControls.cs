@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using Service.Billing;
 using Shared.Contracts.Interop;
+using Shared.Licensing.Api;
 
 namespace Service.ClientTracking
 {
@@ -95,7 +96,7 @@ namespace Service.ClientTracking
             {
                 switch (rule.Kind)
                 {
-                    case "block":
+                    case DeviceControlKinds.Block:
                         // The device key is counted as named even without a MAC, so an existing
                         // owner block under that key survives the release pass.
                         blockedKeys.Add(rule.DeviceKey);
@@ -107,7 +108,7 @@ namespace Service.ClientTracking
                         }
                         break;
 
-                    case "disconnect":
+                    case DeviceControlKinds.Disconnect:
                         // Without a tracker key there is nothing to mark, and the device is not
                         // remembered either, so a later rule that does carry one still applies.
                         if (rule.TrackerKey is null)
@@ -125,7 +126,7 @@ namespace Service.ClientTracking
                         }
                         break;
 
-                    case "unblock":
+                    case DeviceControlKinds.Unblock:
                         if (rule.MacAddress is not null)
                         {
                             var existing = blocks.Find(rule.MacAddress);
