@@ -30,9 +30,9 @@ public sealed class ComputerReporter : IDisposable
     private static readonly TimeSpan BackoffStart = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan BackoffCap = TimeSpan.FromMinutes(10);
     /// <summary>Lower bound for a server-requested report interval.</summary>
-    private static readonly TimeSpan ManagementRetry = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan MinimumServerInterval = TimeSpan.FromSeconds(30);
     /// <summary>Upper bound for a server-requested report interval.</summary>
-    private static readonly TimeSpan ManagementBackoffCap = TimeSpan.FromMinutes(30);
+    private static readonly TimeSpan MaximumServerInterval = TimeSpan.FromMinutes(30);
 
     private const string EventsPath = ReportingRoutes.Events;
     private const string StatusPath = ReportingRoutes.Status;
@@ -54,7 +54,7 @@ public sealed class ComputerReporter : IDisposable
     private const string DeviceDisconnectedEvent = "device_disconnected";
 
     /// <summary>Client names that are placeholders rather than a name a person chose.</summary>
-    private static readonly HashSet<string> SilentDeviceName = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> PlaceholderDeviceNames = new(StringComparer.OrdinalIgnoreCase)
     {
         "GATEWAY", "NAME_0", "AP_SENT_NAME", "nanoOne3-b005",
     };
@@ -570,7 +570,7 @@ public sealed class ComputerReporter : IDisposable
         var name = device.Name?.Trim();
         return !string.IsNullOrEmpty(name)
             && !string.Equals(name, device.IpAddress, StringComparison.OrdinalIgnoreCase)
-            && !SilentDeviceName.Contains(name);
+            && !PlaceholderDeviceNames.Contains(name);
     }
 
     private ConnectedDeviceReport ToDeviceReport(HotspotClient client)
@@ -790,7 +790,7 @@ public sealed class ComputerReporter : IDisposable
             // The server interval is clamped to between 30 s and 30 min. Example: 5 becomes 30 s,
             // and 7200 becomes 30 min.
             serverInterval = call.Value?.NextReportSeconds is int seconds
-                ? Clamp(TimeSpan.FromSeconds(seconds), ManagementRetry, ManagementBackoffCap)
+                ? Clamp(TimeSpan.FromSeconds(seconds), MinimumServerInterval, MaximumServerInterval)
                 : null;
             ResetBackoff();
 
