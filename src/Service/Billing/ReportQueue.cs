@@ -115,11 +115,11 @@ public sealed class ReportQueue
             // live list guarded by Sync.
             Store.Save(new Stored(Entries.ToList()));
         }
-        catch (Exception T) when (T is IOException or UnauthorizedAccessException or CryptographicException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException)
         {
             // Only I/O, access and cryptographic failures are swallowed; the in-memory queue stays
             // current even when the file does not.
-            Log?.Invoke($"Report queue was not saved: {T.GetType().Name}");
+            Log?.Invoke($"Report queue was not saved: {ex.GetType().Name}");
         }
     }
 

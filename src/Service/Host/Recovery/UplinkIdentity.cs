@@ -65,14 +65,14 @@ public sealed class UplinkChangeTracker
 
         // Only the first element of the reading is compared, in the order the caller supplies. The
         // record compares adapter, gateway and MAC by value.
-        var c0 = current.First();
+        var first = current.First();
         // A null _ambiguous always differs, so a first unfamiliar reading only notes the path. A
         // different first path replaces the note instead of firing.
-        bool movedAway = _ambiguous != c0;
+        bool movedAway = _ambiguous != first;
 
         if (movedAway)
         {
-            _ambiguous = c0;
+            _ambiguous = first;
             return false;
         }
         else
