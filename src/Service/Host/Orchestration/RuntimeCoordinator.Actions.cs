@@ -186,9 +186,7 @@ public sealed partial class RuntimeCoordinator
             EngageVpnLeakGuard(adapterName, []);
         }
 
-        var selection = ExternalSelection(current);
-
-        return (current, selection);
+        return (current, ExternalSelection(current));
     }
 
     /// <summary>
@@ -224,7 +222,6 @@ public sealed partial class RuntimeCoordinator
     /// </summary>
     public string ExportDiagnostics()
     {
-        var exporter = new DiagnosticsBundleExporter(_diagnosticLog);
-        return exporter.Export();
+        return new DiagnosticsBundleExporter(_diagnosticLog).Export();
     }
 }

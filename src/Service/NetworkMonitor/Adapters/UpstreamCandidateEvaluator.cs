@@ -104,8 +104,7 @@ public sealed class UpstreamCandidateEvaluator
 
         // The copy keeps id, name and kind so the selection can be recovered when the adapter
         // reappears.
-        var missing = selectedUpstream with { IsHealthy = false };
-        return missing;
+        return selectedUpstream with { IsHealthy = false };
     }
 
     private static UpstreamSelection? FindSingleLogicalVpnMatch(
