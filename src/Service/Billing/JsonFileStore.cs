@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace Service.Billing;
 
 /// <summary>
-/// One value kept as JSON in one file. ProtectedJsonStore, Store and JsonKeyStore all load and save
-/// through it; only ProtectedJsonStore encrypts what it writes.
+/// One value kept as JSON in one file. ProtectedJsonStore, PlainJsonStore and JsonKeyStore all
+/// load and save through it; only ProtectedJsonStore encrypts what it writes.
 /// </summary>
 class JsonFileStore<T> where T : class
 {
@@ -81,7 +81,7 @@ class JsonFileStore<T> where T : class
 /// <summary>
 /// A plain JSON file, such as the report queue.
 /// </summary>
-sealed class Store<T>(string path, JsonSerializerOptions options) : JsonFileStore<T>(path, options) where T : class;
+sealed class PlainJsonStore<T>(string path, JsonSerializerOptions options) : JsonFileStore<T>(path, options) where T : class;
 
 /// <summary>
 /// A plain JSON file that holds a secret the program minted itself, such as the device-key

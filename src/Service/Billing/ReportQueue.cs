@@ -17,14 +17,14 @@ public sealed class ReportQueue
 {
     public const int Capacity = 2_000;
 
-    private readonly Store<Stored> Store;
+    private readonly PlainJsonStore<Stored> Store;
     private readonly Action<string> Log;
     private readonly object Sync = new();
     private readonly List<Entry> Entries;
 
     public ReportQueue(string path, Action<string>? log = null)
     {
-        Store = new Store<Stored>(path, JsonOptions.Indented());
+        Store = new PlainJsonStore<Stored>(path, JsonOptions.Indented());
         Log = log!;
 
         // Only fall back to an empty queue when nothing is stored.
