@@ -170,7 +170,7 @@ public sealed class ServerChangeListener : IDisposable
                 break; // the connection closed
             }
 
-            if (line.StartsWith(ServerChangeHub.NotificationPrefix, StringComparison.Ordinal))
+            if (line.StartsWith(ServerChangeStream.NotificationPrefix, StringComparison.Ordinal))
             {
                 NotifyChanged();
             }

@@ -100,7 +100,7 @@ public static class DeviceTypes
 /// with this prefix tells the computer that something changed for it. Other lines keep the
 /// connection alive.
 /// </summary>
-public static class ServerChangeHub
+public static class ServerChangeStream
 {
     public const string NotificationPrefix = "data:";
 }
