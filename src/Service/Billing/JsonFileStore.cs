@@ -46,9 +46,9 @@ class JsonFileStore<T> where T : class
     Directory.CreateDirectory(Path.GetDirectoryName(path));
     // Writing to a temporary file and then moving it over the target means readers never see a
     // half-written file.
-    string str = this.path + ".tmp";
-    File.WriteAllBytes(str, bytes);
-    File.Move(str, this.path, true);
+    string tempPath = this.path + ".tmp";
+    File.WriteAllBytes(tempPath, bytes);
+    File.Move(tempPath, this.path, true);
   }
 
   /// <summary>

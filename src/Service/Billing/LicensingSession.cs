@@ -64,18 +64,18 @@ public sealed class LicensingSession
 
   public void End(string because = null)
   {
-    bool flag;
+    bool wasActive;
     lock (this.gate)
     {
-      flag = this.stored != null;
+      wasActive = this.stored != null;
       this.stored = null;
       // The reason is recorded only when a session was actually active, so a repeated End keeps
       // the first reason and raises no event.
-      if (flag)
+      if (wasActive)
         this.endedBecause = because;
       this.store.Clear();
     }
-    if (!flag)
+    if (!wasActive)
       return;
     EventHandler changed = this.Changed;
     if (changed == null)
